@@ -1,0 +1,7 @@
+namespace Pelratix.Core.Conversations;
+
+public enum DeviceChange
+{
+	Linked,
+	Unlinked,
+}

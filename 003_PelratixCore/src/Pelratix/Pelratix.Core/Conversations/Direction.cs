@@ -1,0 +1,7 @@
+namespace Pelratix.Core.Conversations;
+
+public enum Direction
+{
+	Incoming,
+	Outgoing,
+}

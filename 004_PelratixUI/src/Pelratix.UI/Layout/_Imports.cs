@@ -1,0 +1,8 @@
+namespace Pelratix.UI.Layout;
+
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}

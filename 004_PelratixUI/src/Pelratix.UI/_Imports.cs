@@ -1,0 +1,9 @@
+namespace Pelratix.UI
+{
+    public partial class _Imports
+    {
+        protected void Execute()
+        {
+        }
+    }
+}
