@@ -33,4 +33,10 @@ public enum CallSignalKind
 
 	/// Adding video to a call under way.
 	Video,
+
+	/// A group call's ring, for a member who has not joined yet.
+	Ring,
+
+	/// The end of a call, told to the other end.
+	End,
 }

@@ -23,4 +23,10 @@ public enum ChainVerdict
 
 	Expired,
 	Withdrawn,
+
+	/// Behind the head at a place the chain cannot hold it.
+	OutOfOrder,
+
+	/// Claims a place the chain has already moved past, with another history.
+	Rewound,
 }

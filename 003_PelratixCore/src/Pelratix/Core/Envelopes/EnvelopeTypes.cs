@@ -29,7 +29,7 @@ using Pelratix.Core.Primitives;
 /// against the manifest, and the key reply is bound to the exact clock the requester
 /// asked for.
 /// </summary>
-public sealed record Hint(HintKind Kind, DateTimeOffset WrittenAt, Guid? Group)
+public sealed record Hint(HintKind Kind, DateTimeOffset WrittenAt, Guid? Group = null)
 {
     public const byte Version = 1;
     public const int SealedLength = 54;

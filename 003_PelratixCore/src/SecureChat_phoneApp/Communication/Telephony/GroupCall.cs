@@ -67,4 +67,3 @@ public sealed record GroupCall
 		=> string.CompareOrdinal(self.Symbols, peer.Symbols) < 0;
 }
 
-public enum GroupCallState { Ringing, Connected, Ended }

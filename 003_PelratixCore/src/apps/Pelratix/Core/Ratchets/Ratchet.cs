@@ -312,4 +312,8 @@ public sealed record Ratchet
 }
 
 /// <summary>One turn of the ratchet: the grown state, the header to carry and this message's key.</summary>
-public sealed record RatchetStep(Ratchet Ratchet, RatchetHeader Header, byte[] Key);
+public sealed record RatchetStep(Ratchet Ratchet, RatchetHeader Header, byte[] Key)
+{
+    /// <summary>The ratchet as it stands after this turn, the one to keep.</summary>
+    public Ratchet Next => Ratchet;
+}
