@@ -134,7 +134,7 @@ public sealed class MemoryArchive : IArchive
     public Task<IReadOnlyList<Message>> FailedAsync(int limit, CancellationToken cancellationToken)
     {
         var failed = _messages.Values
-                .Where(message => message is { Direction: Direction.Outgoing, Delivery: Delivery.NotDelivered })
+                .Where(message => message is { Direction: Direction.Outgoing, Delivery: Delivery.Failed })
                 .OrderBy(message => message.At)
                 .TakeLast(limit)
                 .ToList();
@@ -167,7 +167,7 @@ public sealed class MemoryArchive : IArchive
         return Task.CompletedTask;
     }
 
-    public Task ReactAsync(Guid id, IReadOnlyList<(Address by, string symbol)> reactions, CancellationToken cancellationToken)
+    public Task ReactAsync(Guid id, IReadOnlyList<(Address From, string Emoji)> reactions, CancellationToken cancellationToken)
     {
         if (_messages.TryGetValue(id, out var message)) _messages[id] = message with { Reactions = reactions };
         return Task.CompletedTask;

@@ -30,7 +30,7 @@ public static partial class Objectionable
 
     public static bool Hides(Message? message, bool isFiltering)
     {
-        return isFiltering && message?.Direction == Direction.Received && message.Letter is Note note && IsIn(note.Body);
+        return isFiltering && message?.Direction == Direction.Incoming && message.Letter is Note note && IsIn(note.Body);
     }
 
     private static string[] Fold(IEnumerable<string> entries)

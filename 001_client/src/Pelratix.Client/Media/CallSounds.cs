@@ -107,11 +107,11 @@ public sealed class CallSounds : IDisposable
     {
         public static Heard? Of(Call? call) => call is null
             ? null
-            : new Heard(call.Id, call.State is CallState.Connected, call.IsOver);
+            : new Heard(call.Id, call.State is CallState.Active, call.IsOver);
 
         public static Heard? Of(GroupCall? call) => call is null
             ? null
-            : new Heard(call.Id, call.State is GroupCallState.Connected, call.IsOver);
+            : new Heard(call.Id, call.State is GroupCallState.Joined, call.IsOver);
     }
 
     private void OnSessionChanged()

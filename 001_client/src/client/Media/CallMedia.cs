@@ -117,7 +117,7 @@ public sealed partial class CallMedia : IAsyncDisposable
 
     // A call that is connecting or connected keeps its media open.
     private Task CloseUnlessInUseAsync(Telephone telephone) =>
-        telephone.Current is { State: CallState.Connecting or CallState.Connected } ? Task.CompletedTask : CloseAsync();
+        telephone.Current is { State: CallState.Connecting or CallState.Active } ? Task.CompletedTask : CloseAsync();
 
     public Task AcceptAsync() => AcceptAsync(true);
 
@@ -399,7 +399,7 @@ public sealed partial class CallMedia : IAsyncDisposable
     {
         switch (signal.Kind)
         {
-            case CallSignalKind.Call:
+            case CallSignalKind.Offer:
                 _pendingOffer = signal.Description;
                 _hasRemoteDescription = false;
                 _waitingCandidates.Clear();
@@ -410,7 +410,7 @@ public sealed partial class CallMedia : IAsyncDisposable
                 FollowSystemChoice(_screen.Take());
                 break;
 
-            case CallSignalKind.Accepted:
+            case CallSignalKind.Answer:
                 if (_isOpen && signal.Description is not null)
                 {
                     await _connection.AcceptAsync(signal.Description, CancellationToken.None);
@@ -448,7 +448,7 @@ public sealed partial class CallMedia : IAsyncDisposable
     // The answer the user gave on the system's own call screen, if any.
     private void FollowSystemChoice(SystemCallChoice? choice)
     {
-        if (choice is SystemCallChoice.Accepted)
+        if (choice is SystemCallChoice.Answered)
             Background.Forget(AcceptAsync(), _log, "Answering from the system's call screen");
         if (choice is SystemCallChoice.Ended)
             Background.Forget(DeclineAsync(), _log, "Declining from the system's call screen");

@@ -9,5 +9,7 @@ internal enum Persona
     Temporary,
 
     /// <summary>A temporary account kept past its window — still everything a temporary account is.</summary>
-    KeptTemporary
+    KeptTemporary,
+    /// <summary>A temporary account opened for once, with no lifetime: it lives in memory only.</summary>
+    TemporaryBurner
 }

@@ -477,7 +477,7 @@ public sealed partial class RelayConnection : IRelay, IAsyncDisposable
             var ring = await response.Content.ReadFromJsonAsync<Protocol.RingState>(
                 RelayJson.Default.RingState, cancellationToken);
 
-            return ring?.Active is true;
+            return ring?.IsAnswered is true;
         }
         catch (HttpRequestException)
         {

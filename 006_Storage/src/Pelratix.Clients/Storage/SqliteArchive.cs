@@ -355,7 +355,7 @@ public sealed class SqliteArchive : IArchive
         ("$words", Words.Of(letter)),
         ("$id", id.ToString()));
 
-    public Task ReactAsync(Guid id, IReadOnlyList<(Address Peer, string Symbol)> reactions, CancellationToken cancellationToken)
+    public Task ReactAsync(Guid id, IReadOnlyList<(Address From, string Emoji)> reactions, CancellationToken cancellationToken)
         => WriteAsync(
             "UPDATE messages SET reactions = $reactions WHERE id = $id;",
             cancellationToken,
@@ -369,7 +369,7 @@ public sealed class SqliteArchive : IArchive
         => WriteAsync("UPDATE messages SET delivery = $delivery WHERE id = $id;", cancellationToken, ("$delivery", (int)delivery), ("$id", id.ToString()));
 
     public Task<IReadOnlyList<Message>> FailedAsync(int limit, CancellationToken cancellationToken)
-        => LatestAsync($"delivery = {(int)Delivery.Failed} AND direction = {(int)Direction.Out}", limit, cancellationToken);
+        => LatestAsync($"delivery = {(int)Delivery.Failed} AND direction = {(int)Direction.Outgoing}", limit, cancellationToken);
 
     public Task<IReadOnlyList<Message>> CallsAsync(int limit, CancellationToken cancellationToken)
         => GuardedAsync(async () =>

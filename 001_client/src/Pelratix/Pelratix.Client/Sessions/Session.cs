@@ -128,7 +128,7 @@ public sealed partial class Session : IAsyncDisposable
                    ILoggerFactory logging, IBiometrics biometrics, IDeviceSecret deviceSecret,
                    IWording wording, IWakeSubscription? wake = null, HostKind? host = null)
     {
-        _host = host ?? new HostKind(isLinkedOnly: false, isWindowsService: false);
+        _host = host ?? new HostKind(IsLinkedOnly: false, IsWindowed: false);
         _log = logging.CreateLogger<Session>();
         _choices = new Choices(settings, Raise);
         _conversations = new Conversations(() => _open, () => Address, wording, _choices, clock, Raise);
@@ -787,7 +787,7 @@ public sealed partial class Session : IAsyncDisposable
         _identity?.Dispose();
         _identity = readied;
         Wear(lifetime is { } span ? now + span : null, lifetime: lifetime ?? BurnerLifetime);
-        Open(kept, kept?.Archive ?? new MemoryArchive());
+        Open(kept, (IArchive?)kept?.Archive ?? new MemoryArchive());
         return true;
     }
 
@@ -1132,6 +1132,13 @@ public sealed partial class Session : IAsyncDisposable
 
     private async Task<StretchedPasscode?> StretchAsync(string passcode, CancellationToken cancellationToken)
         => Vault.StretchOf(_paths.Vault) is { } stretch ? await stretch.StretchAsync(passcode, cancellationToken) : null;
+
+    /// <summary>Whether the next attempt has to wait; the seal is read first, so that the wait is known.</summary>
+    private async Task<bool> IsWaitingAsync(CancellationToken cancellationToken)
+    {
+        if (!_seal.IsReady) await TryReadSealAsync(cancellationToken);
+        return Wait is not null;
+    }
 
     /// <summary>Reads the device secret and opens the seal with it.</summary>
     private async Task ReadSealAsync(CancellationToken cancellationToken)

@@ -42,6 +42,15 @@ internal sealed partial class Conversations(
         }
     }
 
+    public async Task ApplyDefaultLifetimeAsync(Address peer, CancellationToken cancellationToken)
+    {
+        var vault = open();
+        if (vault is not null && choices.DefaultLifetime is { } lifetime)
+        {
+            await vault.Correspondence.SetLifetimeAsync(peer, lifetime, cancellationToken);
+        }
+    }
+
     public async Task ApplyDefaultLifetimeAsync(Guid group, CancellationToken cancellationToken)
     {
         var vault = open();
@@ -106,7 +115,7 @@ internal sealed partial class Conversations(
         var messages = group is { } by
             ? await vault.Archive.GroupMessagesAsync(by, LatestWindow, cancellationToken)
             : await vault.Archive.MessagesAsync(peer, LatestWindow, cancellationToken);
-        var inbound = messages.Where(message => message.Direction is Direction.Inbound
+        var inbound = messages.Where(message => message.Direction is Direction.Incoming
             && message.Peer == peer
             && message.Letter is Note or Attachment or VoiceNote or VideoNote or Sticker);
         return [.. inbound.TakeLast(count)];
