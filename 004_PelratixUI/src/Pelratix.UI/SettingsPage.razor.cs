@@ -91,7 +91,7 @@ public class SettingsPage : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        if (Session.Stage != Stage.Unlocked)
+        if (Session.Stage != Stage.Open)
         {
             Navigation.NavigateTo("/", forceLoad: false, replace: true);
             return;

@@ -84,7 +84,7 @@ public class CallCard : ComponentBase, IDisposable
 
     /// <summary>True وقتی تماسی هم اکنون ممکن است</summary>
     private bool CanCall
-        => _contact?.IsBlocked != true
+        => _contact?.BlockedAt.HasValue != true
             && Session.Telephone?.Current is not { IsOver: false }
             && Session.Conference?.Current is not { IsOver: false };
 
@@ -196,12 +196,12 @@ public class CallCard : ComponentBase, IDisposable
             builder.OpenElement(23, "p");
             builder.AddAttribute(24, "class",
                 "m-0 mt-1 inline-flex items-center gap-1 text-callout phone:mt-1.5 "
-                + (contact.IsVerified ? "text-label-secondary" : "text-warning"));
+                + (contact.VerifiedAt.HasValue ? "text-label-secondary" : "text-warning"));
             AddIcon(
                 builder,
                 25,
-                contact.IsVerified ? VerifiedShape : WarningShape,
-                contact.IsVerified ? "size-3.5 shrink-0 text-accent" : "size-3.5 shrink-0",
+                contact.VerifiedAt.HasValue ? VerifiedShape : WarningShape,
+                contact.VerifiedAt.HasValue ? "size-3.5 shrink-0 text-accent" : "size-3.5 shrink-0",
                 2.25);
             builder.OpenElement(30, "span");
             builder.AddAttribute(31, "class", "inline-block first-letter:uppercase");

@@ -30,12 +30,12 @@ public sealed class CallPresentation
             return _dismissed.Contains(call.Id) ? CallShown.None : CallShown.Full;
         }
 
-        if (call.State == Pelratix.Core.Telephony.GroupCallState.Calling)
+        if (call.State == Pelratix.Core.Telephony.GroupCallState.Ringing)
         {
             return _expanded.Contains(call.Id) ? CallShown.Full : CallShown.Banner;
         }
 
-        return _minimised == call.Id && call.State == Pelratix.Core.Telephony.GroupCallState.Active ? CallShown.Minimised : CallShown.Full;
+        return _minimised == call.Id && call.State == Pelratix.Core.Telephony.GroupCallState.Joined ? CallShown.Minimised : CallShown.Full;
     }
 
     public void Expand(Pelratix.Core.Calls.Call call)
@@ -66,7 +66,7 @@ public sealed class CallPresentation
 
     public void Minimise(Pelratix.Core.Telephony.GroupCall call)
     {
-        if (call.State == Pelratix.Core.Telephony.GroupCallState.Active)
+        if (call.State == Pelratix.Core.Telephony.GroupCallState.Joined)
         {
             Minimise(call.Id);
         }

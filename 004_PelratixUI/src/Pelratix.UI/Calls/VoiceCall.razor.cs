@@ -74,7 +74,7 @@ public class VoiceCall : ComponentBase
     {
         if (!_isOpening || _menu is null) return;
         _isOpening = false;
-        await _menu.OpenAsync(_audio, narrowPeek: false, bottomSheet: false);
+        await _menu.OpenAsync(_audio);
     }
 
     private async Task OpenDevices()

@@ -119,7 +119,7 @@ public abstract record Block
                 return new Line(LetterText.Preview(message), Glyph.Alert, LineTone.Alarm, null, null, null, id);
 
             // This device change warns and offers the way to the screen that verifies again.
-            case DeviceNotice { Change: DeviceChange.Verified }:
+            case DeviceNotice { Change: DeviceChange.Linked }:
                 return new Line(LetterText.Preview(message), Glyph.Laptop, LineTone.Warn, null, Messages.Dialogue.VerifyAgain, verifyRoute, id);
 
             case DeviceNotice:
@@ -134,11 +134,11 @@ public abstract record Block
     /// UserMinus, leaving LogOut, handing over Crown, renaming Edit.</summary>
     private static Glyph GlyphOf(GroupChange change) => change switch
     {
-        GroupChange.Formed => Glyph.Users,
+        GroupChange.Created => Glyph.Users,
         GroupChange.Added => Glyph.UserPlus,
         GroupChange.Removed => Glyph.UserMinus,
         GroupChange.Left => Glyph.LogOut,
-        GroupChange.Handover => Glyph.Crown,
+        GroupChange.Promoted => Glyph.Crown,
         GroupChange.Renamed => Glyph.Edit,
         _ => Glyph.MoonWane,
     };

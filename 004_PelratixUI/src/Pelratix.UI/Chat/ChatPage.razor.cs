@@ -123,9 +123,9 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 			: null;
 	private bool CanCall => !IsInCall && (Conversation.Group is { } dialed ? dialed.Has(Conversation.Self) : Conversation.Contact is not null);
 	private bool IsInCall => Conversation.Group is { } group
-		? Session.Conference?.Current is { IsOver: false, State: GroupCallState.InCall } current && current.Group == group.Id
+		? Session.Conference?.Current is { IsOver: false, State: GroupCallState.Joined } current && current.Group == group.Id
 		: Session.Telephone?.Current is { IsOver: false, State: not CallState.Ringing } call && call.Peer == Conversation.Contact?.Address;
-	private bool IsBlocked => Conversation.Contact?.IsBlocked is true;
+	private bool IsBlocked => Conversation.Contact?.BlockedAt.HasValue is true;
 	private double MenuGap => WindowSize.IsPhone ? 10 : 6;
 	private static string BlockedTitle => SplitBlocked().Title;
 	private static string? BlockedLead => SplitBlocked().Lead;
@@ -138,7 +138,7 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 			: (banner[..(cut + 1)], banner[(cut + 2)..]);
 	}
 	private static string EncryptedNote => Messages.Dialogue.EncryptedNote.Replace(". ", ".\n");
-	private bool IsVerifiedTitle => Conversation.Group is null && Conversation.Contact?.IsVerified is true;
+	private bool IsVerifiedTitle => Conversation.Group is null && Conversation.Contact?.VerifiedAt.HasValue is true;
 	private string? TitleSubtitle
 	{
 		get
@@ -150,7 +150,7 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 
 			if (conversation.Typist is not null)
 				return Subtitle;
-			return conversation.Contact is { IsVerified: true, IsBlocked: false } && !IsInCall ? null : Subtitle;
+			return conversation.Contact is { VerifiedAt: not null, BlockedAt: null } && !IsInCall ? null : Subtitle;
 		}
 	}
 	/// <summary>The line under the title: who is typing, the group's member and verified counts, or the contact's verification, call and block state.</summary>
@@ -167,12 +167,12 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 			if (conversation?.Typist is not null)
 				return Messages.Dialogue.Typing;
 			if (IsInCall)
-				return (Conversation.Contact?.IsVerified is true ? Messages.Common.Verified : Messages.Common.Unverified) + " · " + Messages.Calls.InCall;
+				return (Conversation.Contact?.VerifiedAt.HasValue is true ? Messages.Common.Verified : Messages.Common.Unverified) + " · " + Messages.Calls.InCall;
 			if (conversation?.Contact is not { } contact)
 				return Messages.Common.Unverified;
-			if (contact.IsBlocked)
-				return (contact.IsVerified ? Messages.Common.Verified : Messages.Common.Unverified) + " · " + Messages.Contact.Blocked;
-			return contact.IsVerified ? Messages.Common.Verified : Messages.Common.Unverified;
+			if (contact.BlockedAt.HasValue)
+				return (contact.VerifiedAt.HasValue ? Messages.Common.Verified : Messages.Common.Unverified) + " · " + Messages.Contact.Blocked;
+			return contact.VerifiedAt.HasValue ? Messages.Common.Verified : Messages.Common.Unverified;
 		}
 	}
 	private Guid? Marked => _finding?.Shown ?? Conversation.ReplyingTo?.Id;
@@ -219,7 +219,7 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 
 	protected override async Task OnParametersSetAsync()
 	{
-		if (Session.Stage != Stage.Ready)
+		if (Session.Stage != Stage.Open)
 		{
 			Navigation.NavigateTo("/", forceLoad: false, replace: true);
 			return;
@@ -250,7 +250,7 @@ public class ChatPage : ComponentBase, IAsyncDisposable
 
 		if (Verify is not null && Conversation.Contact is not null)
 			_verifying = Verify is "mismatch" ? VerifyStage.Mismatch : VerifyStage.Compare;
-		if (Voice is not null && Conversation.Contact is { IsBlocked: false })
+		if (Voice is not null && Conversation.Contact is { BlockedAt: null })
 			await StartVoiceAsync();
 	}
 

@@ -94,6 +94,9 @@ public sealed partial class Conversation : IDisposable
     /// <summary>The group whose thread is being shown, when it is one - set by <see cref="OpenAsync" />.</summary>
     public Group? Group { get; private set; }
 
+    /// <summary>Whether the thread is a group's.</summary>
+    public bool IsGroup => Group is not null;
+
     /// <summary>How many of the people here are marked as verified.</summary>
     public int Verified { get; private set; }
 
@@ -227,7 +230,7 @@ public sealed partial class Conversation : IDisposable
         if (sent is null) return;
 
         if (sent.Delivery == Delivery.Failed)
-            _haptics.Play(Haptic.Failed);
+            _haptics.Play(Haptic.Error);
         else if (!_host.IsWindowed)
             _sounds.Play(Sound.Sent);
     }
@@ -324,7 +327,7 @@ public sealed partial class Conversation : IDisposable
         Changed?.Invoke();
 
         if (_correspondence is null || await _correspondence.EditAsync(message.Id, text, cancellationToken) is null)
-            _haptics.Play(Haptic.Failed);
+            _haptics.Play(Haptic.Error);
     }
 
     /// <summary>Puts <paramref name="emoji"/> on a letter for everyone in this conversation - once, and again on a different one.</summary>
@@ -336,7 +339,7 @@ public sealed partial class Conversation : IDisposable
         var taken = Reactions.Mine(standing, Self) == emoji ? null : emoji;
 
         if (_correspondence is null || await _correspondence.ReactAsync(message.Id, taken, cancellationToken) is null)
-            _haptics.Play(Haptic.Failed);
+            _haptics.Play(Haptic.Error);
     }
 
     /// <summary>Takes a letter away, holding the removal until the window ends so it can be taken back instead.</summary>
@@ -432,7 +435,7 @@ public sealed partial class Conversation : IDisposable
 
             var verified = 0;
             foreach (var member in others)
-                if (await archive.ContactAsync(member, cancellationToken) is { IsVerified: true }) verified++;
+                if (await archive.ContactAsync(member, cancellationToken) is { VerifiedAt: not null }) verified++;
 
             if (!Current(generation, load)) return;
 

@@ -100,7 +100,7 @@ public partial class MessageRun : ComponentBase
             .Select(message => (message.Id, message.Delivery, message.IsPlayed, message.Reached, Hidden: IsHidden?.Invoke(message) ?? false))
             .ToArray();
         var replies = string.Join('\u001f', Run.Messages.Select(message => (message.Letter as Note)?.ReplyTo is { } replyTo ? Quote?.Invoke(replyTo)?.Body : null));
-        var reactions = string.Join('\u001f', Run.Messages.Select(message => string.Concat(message.Reactions.Select(reaction => reaction.To.Symbols + reaction.Emoji))));
+        var reactions = string.Join('\u001f', Run.Messages.Select(message => string.Concat(message.Reactions.Select(reaction => reaction.From.Symbols + reaction.Emoji))));
         var around = (Author, AuthorSeed, replies + '\u001e' + reactions);
         if (drawn.SequenceEqual(_drawn) && Marked == _drawnMark && Opened == _drawnOpened && around == _drawnAround)
         {

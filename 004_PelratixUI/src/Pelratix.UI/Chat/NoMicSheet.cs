@@ -25,7 +25,7 @@ public class NoMicSheet : ComponentBase {
     [Inject] private ISystemSettings Settings { get; set; } = null!;
 
     private async Task OpenSettingsAsync() {
-        await Settings.OpenAsync();
+        await Settings.OpenAsync(CancellationToken.None);
         await OnClose.InvokeAsync();
     }
 

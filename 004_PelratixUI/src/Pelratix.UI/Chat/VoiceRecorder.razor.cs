@@ -83,14 +83,14 @@ public class VoiceRecorder : ComponentBase, IAsyncDisposable
     [JSInvokable]
     public async Task PressAsync()
     {
-        if (!await Recording.StartAsync()) await OnRefused.InvokeAsync();
+        if (!await Recording.StartAsync(CancellationToken.None)) await OnRefused.InvokeAsync();
     }
 
     [JSInvokable]
     public void Lock() => Recording.Lock();
 
     [JSInvokable]
-    public Task CancelAsync() => Recording.CancelAsync();
+    public Task CancelAsync() => Recording.CancelAsync(CancellationToken.None);
 
     [JSInvokable]
     public Task ReleaseAsync() => SendAsync();
@@ -104,8 +104,8 @@ public class VoiceRecorder : ComponentBase, IAsyncDisposable
         try
         {
             if (IsRecordedCurrent)
-                await Playback.StopAsync();
-            await Recording.CancelAsync();
+                await Playback.StopAsync(CancellationToken.None);
+            await Recording.CancelAsync(CancellationToken.None);
             await DetachAsync(_gestures);
             if (_module is not null)
                 await _module.DisposeAsync();
@@ -175,7 +175,7 @@ public class VoiceRecorder : ComponentBase, IAsyncDisposable
             _ = InvokeAsync(StateHasChanged);
     }
 
-    private Task StopAsync() => Recording.StopAsync();
+    private Task StopAsync() => Recording.StopAsync(CancellationToken.None);
 
     private Task ListenAsync()
     {
@@ -185,14 +185,14 @@ public class VoiceRecorder : ComponentBase, IAsyncDisposable
         VoiceNote voice = new(
             recorded.Duration, recorded.MediaType, recorded.Content
         ) { WrittenAt = Clocks.GetUtcNow() };
-        return Playback.ToggleAsync(Recording.RecordedId, voice);
+        return Playback.ToggleAsync(Recording.RecordedId, voice, CancellationToken.None);
     }
 
     private async Task SendAsync()
     {
         if (IsRecordedCurrent)
-            await Playback.StopAsync();
-        var recording = await Recording.FinishAsync();
+            await Playback.StopAsync(CancellationToken.None);
+        var recording = await Recording.FinishAsync(CancellationToken.None);
         if (recording is not null) await OnRecorded.InvokeAsync(recording);
     }
 

@@ -39,7 +39,7 @@ public static class ChatLines
             Time = latest is null ? string.Empty : Times.Short(latest.At, now),
             IsUnseen = dialogue.HasUnseen,
             IsMuted = dialogue.Contact?.IsMutedAt(now) is true || dialogue.Group?.IsMutedAt(now) is true,
-            IsBlocked = dialogue.Contact?.IsBlocked is true,
+            IsBlocked = dialogue.Contact?.BlockedAt.HasValue is true,
         };
     }
 
@@ -50,7 +50,7 @@ public static class ChatLines
 
         return conversation with
         {
-            Preview = message.Direction is Direction.Out ? Messages.Chats.YouPrefix + Around(text, query) : Around(text, query),
+            Preview = message.Direction is Direction.Outgoing ? Messages.Chats.YouPrefix + Around(text, query) : Around(text, query),
             PreviewLead = null,
             PreviewGlyph = message.Letter is Attachment ? Glyph.File : null,
             Tone = PreviewTone.Seen,
@@ -89,7 +89,7 @@ public static class ChatLines
         CallRecord { Ending: CallEnding.Missed } => PreviewTone.Missed,
         ChainNotice => PreviewTone.Alarm,
         // An outgoing message that failed is called out too.
-        _ when dialogue.Latest is { Direction: Direction.Out, Delivery: Delivery.Problem } => PreviewTone.Alarm,
+        _ when dialogue.Latest is { Direction: Direction.Outgoing, Delivery: Delivery.Failed } => PreviewTone.Alarm,
         _ => dialogue.HasUnseen ? PreviewTone.Unread : PreviewTone.Seen,
     };
 
@@ -109,13 +109,13 @@ public static class ChatLines
         DeviceNotice => Glyph.Laptop,
         Attachment { MediaType: var media } => media.StartsWith("image/", StringComparison.Ordinal) ? Glyph.Image : Glyph.File,
         GroupNotice notice => NoticeGlyph(notice.Kind),
-        _ when latest?.Direction is Direction.Out => latest.Delivery switch
+        _ when latest?.Direction is Direction.Outgoing => latest.Delivery switch
         {
             Delivery.Sending => Glyph.Clock,
             Delivery.Sent => Glyph.Check,
             Delivery.Delivered => Glyph.CheckDouble,
             // A failure has no pending mark any more, and a row that quietly showed none would read as fine.
-            Delivery.Problem => Glyph.Alert,
+            Delivery.Failed => Glyph.Alert,
             _ => null,
         },
         _ => null,
@@ -125,10 +125,10 @@ public static class ChatLines
     private static Glyph NoticeGlyph(GroupChange change) => change switch
     {
         GroupChange.Created => Glyph.Users,
-        GroupChange.Joined => Glyph.UserPlus,
+        GroupChange.Added => Glyph.UserPlus,
         GroupChange.Removed => Glyph.UserMinus,
         GroupChange.Left => Glyph.LogOut,
-        GroupChange.Ownership => Glyph.Crown,
+        GroupChange.Promoted => Glyph.Crown,
         GroupChange.Renamed => Glyph.Edit,
         _ => Glyph.MoonWane,
     };

@@ -96,8 +96,8 @@ namespace Pelratix.UI.Chats
             DateTimeOffset? mute = IsMuted ? null : DateTimeOffset.MaxValue;
             await (_dialogue switch
             {
-                { Group: { } group } => Session.MuteAsync(group.Id, mute),
-                { Contact: { } contact } => Session.MuteAsync(contact.Address, mute),
+                { Group: { } group } => Session.MuteAsync(group.Id, mute, CancellationToken.None),
+                { Contact: { } contact } => Session.MuteAsync(contact.Address, mute, CancellationToken.None),
                 _ => Task.CompletedTask
             });
         }
@@ -105,33 +105,33 @@ namespace Pelratix.UI.Chats
         {
             await (_dialogue switch
             {
-                { Group: { } group } => Session.MarkUnseenAsync(group.Id, !IsUnseen),
-                { Contact: { } contact } => Session.MarkUnseenAsync(contact.Address, !IsUnseen),
+                { Group: { } group } => Session.MarkUnseenAsync(group.Id, !IsUnseen, CancellationToken.None),
+                { Contact: { } contact } => Session.MarkUnseenAsync(contact.Address, !IsUnseen, CancellationToken.None),
                 _ => Task.CompletedTask
             });
         }
         async Task SetLifetimeAsync(TimeSpan? lifetime)
         {
             if (Session.Correspondence is not { } correspondence) return;
-            if (_dialogue?.Group is { } group) await correspondence.Groups.SetLifetimeAsync(group.Id, lifetime);
-            else if (_dialogue?.Contact is { } contact) await correspondence.SetLifetimeAsync(contact.Address, lifetime);
+            if (_dialogue?.Group is { } group) await correspondence.Groups.SetLifetimeAsync(group.Id, lifetime, CancellationToken.None);
+            else if (_dialogue?.Contact is { } contact) await correspondence.SetLifetimeAsync(contact.Address, lifetime, CancellationToken.None);
         }
         async Task BlockAsync()
         {
-            var task = _dialogue?.Contact is { } contact ? Session.BlockAsync(contact.Address) : Task.CompletedTask;
+            var task = _dialogue?.Contact is { } contact ? Session.BlockAsync(contact.Address, CancellationToken.None) : Task.CompletedTask;
             Forget();
             await task;
         }
         async Task UnblockAsync()
         {
-            if (_dialogue?.Contact is { } contact) await Session.UnblockAsync(contact.Address);
+            if (_dialogue?.Contact is { } contact) await Session.UnblockAsync(contact.Address, CancellationToken.None);
         }
         async Task ClearAsync()
         {
             var task = _dialogue switch
             {
-                { Group: { } group } => Session.ClearAsync(group.Id),
-                { Contact: { } contact } => Session.ClearAsync(contact.Address),
+                { Group: { } group } => Session.ClearAsync(group.Id, CancellationToken.None),
+                { Contact: { } contact } => Session.ClearAsync(contact.Address, CancellationToken.None),
                 _ => Task.CompletedTask
             };
             Forget();
@@ -141,7 +141,7 @@ namespace Pelratix.UI.Chats
         {
             if (_dialogue?.Group is not { } group) return;
             Forget();
-            if (await Session.ForgetAsync(group.Id) && Navigation.ToBaseRelativePath(Navigation.Uri).Contains(group.Id.ToString(), StringComparison.Ordinal))
+            if (await Session.ForgetAsync(group.Id, CancellationToken.None) && Navigation.ToBaseRelativePath(Navigation.Uri).Contains(group.Id.ToString(), StringComparison.Ordinal))
             {
                 Navigation.NavigateTo("/chats", forceLoad: false, replace: true);
             }
@@ -150,7 +150,7 @@ namespace Pelratix.UI.Chats
         {
             if (_dialogue?.Contact is not { } contact) return;
             Forget();
-            await Session.ForgetAsync(contact.Address);
+            await Session.ForgetAsync(contact.Address, CancellationToken.None);
             if (Navigation.ToBaseRelativePath(Navigation.Uri).Contains(contact.Address.Symbols, StringComparison.Ordinal))
             {
                 Navigation.NavigateTo("/chats", forceLoad: false, replace: true);

@@ -17,7 +17,7 @@ public partial class ChatsHome : IDisposable
     protected override void OnInitialized()
     {
         // Not signed in yet: back to the start screen.
-        if (Session.Stage != Stage.Signed)
+        if (Session.Stage != Stage.Open)
         {
             Navigation.NavigateTo("/", replace: true);
             return;

@@ -61,7 +61,7 @@ public partial class ConnectionBanner : IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (firstRender) await Network.WatchAsync();
+        if (firstRender) await Network.WatchAsync(CancellationToken.None);
     }
 
     /// <summary>Link or network changed.</summary>

@@ -147,7 +147,7 @@ public sealed class LetterArrivals : IDisposable
             if (now - _chimedAt < Quiet) return;
             _chimedAt = now;
         }
-        _sounds.Play(Sound.IncomingMessage);
+        _sounds.Play(Sound.Received);
     }
 
     /* The banner goes up, and takes itself down later on its own. */
@@ -189,10 +189,10 @@ public sealed class LetterArrivals : IDisposable
 
         if (message.Group is { } key)
         {
-            var group = await archive.GroupAsync(key);
+            var group = await archive.GroupAsync(key, CancellationToken.None);
             if (group is null || group.IsMutedAt(now)) return null;
 
-            var names = await _session.NamesAsync(new[] { message.Peer });
+            var names = await _session.NamesAsync(new[] { message.Peer }, CancellationToken.None);
 
             return new LetterNotice
                 (Id: message.Id,
@@ -204,7 +204,7 @@ public sealed class LetterArrivals : IDisposable
                  Route: $"/group/{key}");
         }
 
-        var contact = await archive.ContactAsync(message.Peer);
+        var contact = await archive.ContactAsync(message.Peer, CancellationToken.None);
         if (contact is null || contact.IsMutedAt(now)) return null;
 
         return new

@@ -1,4 +1,6 @@
 using Pelratix.UI.Design;
+using Moon = Pelratix.UI.Glass.Moon;
+using MoonGroup = Pelratix.UI.Glass.MoonGroup;
 using Pelratix.UI.Words;
 
 using Microsoft.AspNetCore.Components;

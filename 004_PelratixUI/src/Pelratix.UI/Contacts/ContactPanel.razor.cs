@@ -4,7 +4,6 @@ using Pelratix.Core.Conversations;
 using Pelratix.Core.Identities;
 using Pelratix.UI.Chats;
 using Pelratix.UI.Glass;
-using Pelratix.UI.Lines;
 using Pelratix.UI.Words;
 
 using Microsoft.AspNetCore.Components;
@@ -133,8 +132,8 @@ public partial class ContactPanel : IDisposable
     {
         if (Session.Archive is not { } archive) return;
 
-        _contact = await archive.ContactAsync(Peer);
-        _shared = (await archive.DialoguesAsync()).Select(dialogue => dialogue.Group).OfType<Group>()
+        _contact = await archive.ContactAsync(Peer, CancellationToken.None);
+        _shared = (await archive.DialoguesAsync(CancellationToken.None)).Select(dialogue => dialogue.Group).OfType<Group>()
             .Where(group => group.Has(Peer)).ToList();
     }
 
@@ -144,21 +143,21 @@ public partial class ContactPanel : IDisposable
     private async Task OpenMuteAsync(MouseEventArgs click)
     {
         if (_muteMenu is not { } menu) return;
-        await menu.OpenAsync(_muteRow, click.Detail == 0, anchorTrailing: true);
+        await menu.OpenAsync(_muteRow, click.Detail == 0, isEnd: true);
     }
 
     private Task RenameAsync(string name)
     {
         _asking = Asking.None;
-        return Session.RenameAsync(Peer, name);
+        return Session.RenameAsync(Peer, name, CancellationToken.None);
     }
 
     private Task SetLifetimeAsync(TimeSpan? lifetime)
     {
-        return Session.Correspondence is { } correspondence ? correspondence.SetLifetimeAsync(Peer, lifetime) : Task.CompletedTask;
+        return Session.Correspondence is { } correspondence ? correspondence.SetLifetimeAsync(Peer, lifetime, CancellationToken.None) : Task.CompletedTask;
     }
 
-    private Task MuteAsync(MuteChoice choice) => Session.MuteAsync(Peer, Muting.Until(choice, Now));
+    private Task MuteAsync(MuteChoice choice) => Session.MuteAsync(Peer, Muting.Until(choice, Now), CancellationToken.None);
 
     private static IReadOnlyList<(string Label, MuteChoice Choice)> MuteChoices =>
         [
@@ -171,7 +170,7 @@ public partial class ContactPanel : IDisposable
     private async Task BlockAsync()
     {
         _asking = Asking.None;
-        await Session.BlockAsync(Peer);
+        await Session.BlockAsync(Peer, CancellationToken.None);
     }
 
     /// <summary>
@@ -179,7 +178,7 @@ public partial class ContactPanel : IDisposable
     /// </summary>
     private async Task UnblockAsync()
     {
-        await Session.UnblockAsync(Peer);
+        await Session.UnblockAsync(Peer, CancellationToken.None);
         _unblocked = new();
     }
 
@@ -188,7 +187,7 @@ public partial class ContactPanel : IDisposable
     /// </summary>
     private async Task ReportAsync(ReportChoice choice)
     {
-        bool sent = await Session.ReportAsync(Peer, choice.Reason, [], null, choice.IsBlocking);
+        bool sent = await Session.ReportAsync(Peer, choice.Reason, [], null, choice.IsBlocking, CancellationToken.None);
         _asking = Asking.None;
         _reportOutcome = new(sent);
     }
@@ -196,13 +195,13 @@ public partial class ContactPanel : IDisposable
     private async Task ClearAsync()
     {
         _asking = Asking.None;
-        await Session.ClearAsync(Peer);
+        await Session.ClearAsync(Peer, CancellationToken.None);
     }
 
     private async Task DeleteAsync()
     {
         _asking = Asking.None;
-        await Session.ForgetAsync(Peer);
+        await Session.ForgetAsync(Peer, CancellationToken.None);
         Navigation.NavigateTo("/chats", replace: true);
     }
 }

@@ -79,20 +79,20 @@ public class VerifyDialog : ComponentBase
             return;
         }
 
-        await messaging.VerifyAsync(_contact.Address);
+        await messaging.VerifyAsync(_contact.Address, CancellationToken.None);
         _contact = _contact with { VerifiedAt = Session.Clock.GetUtcNow() };
         await StageChanged.InvokeAsync(VerifyStage.Verified);
         await Task.Delay(Full);
         if (Stage == VerifyStage.Verified)
         {
-            Haptics.Play(Haptic.Verified);
+            Haptics.Play(Haptic.Success);
         }
     }
 
     /// <summary>Switches to the mismatch stage, which offers to verify by call.</summary>
     private Task MismatchAsync()
     {
-        Haptics.Play(Haptic.Unreliable);
+        Haptics.Play(Haptic.Warning);
         return StageChanged.InvokeAsync(VerifyStage.Mismatch);
     }
 
@@ -108,7 +108,7 @@ public class VerifyDialog : ComponentBase
 
         Check.Begin(_contact.Address);
         await StageChanged.InvokeAsync(null);
-        await Calls.DialAsync(_contact.Address);
+        await Calls.DialAsync(_contact.Address, hasVideo: false);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

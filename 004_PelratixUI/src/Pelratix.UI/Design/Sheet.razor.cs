@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Components.Routing;
+using Pelratix.Client.Media;
+
 namespace Pelratix.UI.Design;
 
 /// <summary>
@@ -108,7 +111,7 @@ public partial class Sheet : ComponentBase, IAsyncDisposable
 
     /// <summary>Plays the click haptic at the script's request.</summary>
     [JSInvokable]
-    public void Cross() => Haptics.Play(Haptic.Click);
+    public void Cross() => Haptics.Play(Haptic.Light);
 
     public async ValueTask DisposeAsync()
     {

@@ -3,6 +3,7 @@ using Pelratix.Core.Identities;
 using Pelratix.Core.Ports;
 using Pelratix.UI.Chats;
 using Pelratix.UI.Design;
+using Button = Pelratix.UI.Glass.Button;
 using Pelratix.UI.Glass;
 using Pelratix.UI.Settings;
 using Pelratix.UI.Words;
@@ -122,7 +123,7 @@ public class DevicesPage : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         // Only a ready session has devices to show.
-        if (Session.Stage != Stage.Ready)
+        if (Session.Stage != Stage.Open)
         {
             Navigation.NavigateTo("/", forceLoad: false, replace: true);
             return;
@@ -175,7 +176,7 @@ public class DevicesPage : ComponentBase, IDisposable
         // Without an archive nothing has been heard, and the map stays as it is.
         if (Session.Archive is { } archive)
         {
-            _seen = await ((IDevicesSeen)archive).DevicesSeenAsync();
+            _seen = await ((IDevicesSeen)archive).DevicesSeenAsync(CancellationToken.None);
         }
     }
 
@@ -229,7 +230,7 @@ public class DevicesPage : ComponentBase, IDisposable
             return;
         }
 
-        if (await Session.UnlinkAsync(device.Id))
+        if (await Session.UnlinkAsync(device.Id, CancellationToken.None))
         {
             Close();
         }

@@ -79,7 +79,7 @@ public partial class LinkPage : ComponentBase, IDisposable
     {
         // This page answers a device that has a library to share. Anywhere else there is nothing
         // to pair with, so it sends the visitor back where the next step actually is.
-        if (Session.Stage is not (Stage.FirstRun or Stage.Join))
+        if (Session.Stage is not (Stage.Welcome or Stage.Linking))
         {
             Navigation.NavigateTo("/", forceLoad: false, replace: true);
             return;
@@ -91,7 +91,7 @@ public partial class LinkPage : ComponentBase, IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (firstRender && Session.Stage is Stage.FirstRun or Stage.Join)
+        if (firstRender && Session.Stage is Stage.Welcome or Stage.Linking)
             await ShowAsync();
     }
 
@@ -117,7 +117,7 @@ public partial class LinkPage : ComponentBase, IDisposable
 
         if (!outcome.IsSuccess)
         {
-            _error = outcome.Failure == RelayFailure.Protocol ? Messages.Server.OtherProtocol : Messages.Server.Unreachable;
+            _error = outcome.Failure == RelayFailure.OtherProtocol ? Messages.Server.OtherProtocol : Messages.Server.Unreachable;
             _isChangingRelay = true;
             StateHasChanged();
             return;

@@ -23,7 +23,7 @@ public class Checks : Microsoft.AspNetCore.Components.ComponentBase
             return;
         }
 
-        this._checks = await this.Check.RunAsync();
+        this._checks = await this.Check.RunAsync(CancellationToken.None);
         this.StateHasChanged();
         this.Run.Finish();
     }

@@ -29,7 +29,7 @@ public class Passcode : ComponentBase
 
     protected override void OnInitialized()
     {
-        if (Session.Stage is not Stage.Registering || Session.Relay is null)
+        if (Session.Stage is not Stage.Onboarding || Session.Relay is null)
             Navigation.NavigateTo("/", replace: true);
     }
 
@@ -38,7 +38,7 @@ public class Passcode : ComponentBase
         if (!_draft.IsAcceptable)
             return;
         await Session.FinishAsync(_draft.First, CancellationToken.None);
-        if (Session.Stage is not Stage.Protecting)
+        if (Session.Stage is not Stage.Open)
             return;
         if (Session.Biometry is BiometryKind.None)
             GoOn();
@@ -224,7 +224,7 @@ public class Passcode : ComponentBase
         builder.AddMarkupContent(98, "\r\n            ");
         builder.OpenElement(99, "div");
         builder.AddAttribute(100, "class", "mt-7 flex w-full flex-col gap-3");
-        if (Session.Biometry is BiometryKind.Fingerprint)
+        if (Session.Biometry is BiometryKind.Biometrics)
         {
             builder.OpenElement(101, "p");
             builder.AddAttribute(102, "class", "m-0 flex items-center gap-2.5 rounded-[10px] bg-tint/7 px-3 py-2.5 text-left text-callout text-label-secondary");

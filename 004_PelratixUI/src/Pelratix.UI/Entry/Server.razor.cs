@@ -68,15 +68,15 @@ public partial class Server : ComponentBase, IDisposable
     private string? Error => Check.State == ServerState.Failed ? Check.Failure switch
     {
         null => Messages.Server.Malformed,
-        RelayFailure.NotFound => Messages.Server.NotARelay,
-        RelayFailure.Status => Messages.Server.OtherProtocol,
+        RelayFailure.NotARelay => Messages.Server.NotARelay,
+        RelayFailure.OtherProtocol => Messages.Server.OtherProtocol,
         _ => Messages.Server.Unreachable,
     } : null;
 
     /// <inheritdoc />
     protected override void OnInitialized()
     {
-        if (Session.Stage != Stage.AwaitingRelay)
+        if (Session.Stage != Stage.Onboarding)
         {
             Navigation.NavigateTo("/", replace: true);
             return;

@@ -20,18 +20,18 @@ public partial class Start : ComponentBase
     /// <inheritdoc />
     protected override async Task OnInitializedAsync()
     {
-        if (Session.Stage == Stage.Discovering)
+        if (Session.Stage == Stage.Starting)
         {
             await Session.StartAsync(CancellationToken.None);
         }
 
         Navigation.NavigateTo(Session.Stage switch
         {
-            Stage.Ready => "/chats",
+            Stage.Open => "/chats",
             Stage.Locked => "/unlock",
-            Stage.AwaitingRelay when Session.IsLinkedDevice => "/passcode",
-            Stage.AwaitingRelay => "/server",
-            Stage.AwaitingApproval => "/link",
+            Stage.Onboarding when Session.IsLinkedDevice => "/passcode",
+            Stage.Onboarding => "/server",
+            Stage.Linking => "/link",
             _ when Session.WasUnlinked => "/unlinked",
             _ => "/welcome",
         }, replace: true);

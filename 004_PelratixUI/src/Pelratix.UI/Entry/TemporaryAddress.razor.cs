@@ -74,7 +74,7 @@ public partial class TemporaryAddress : IDisposable
 
         try
         {
-            started = await Session.StartTemporaryAsync();
+            started = await Session.StartTemporaryAsync(CancellationToken.None);
         }
         finally
         {

@@ -61,6 +61,9 @@ public partial class Unlock : IDisposable
     // are not in use, or while a wait runs.
     bool IsTyping => _isTyping || !Session.UsesBiometrics || IsWaiting;
 
+    // Whether a backoff after failed attempts is running, so that no passcode is taken until it ends.
+    bool IsWaiting => Session.Wait is not null;
+
     string? Error
     {
         get
@@ -79,7 +82,7 @@ public partial class Unlock : IDisposable
     // The figure the button bears, the device's own kind of biometric rather than one shape for both.
     string BiometryShape => Session.Biometry switch
     {
-        Pelratix.Client.Locking.BiometryKind.Face =>
+        Pelratix.Client.Locking.BiometryKind.FaceId =>
             "<path d=\"M3 7V5a2 2 0 0 1 2-2h2\" /> <path d=\"M17 3h2a2 2 0 0 1 2 2v2\" />"
           + " <path d=\"M21 17v2a2 2 0 0 1-2 2h-2\" /> <path d=\"M7 21H5a2 2 0 0 1-2-2v-2\" />"
           + " <path d=\"M8 14s1.5 2 4 2 4-2 4-2\" /> <path d=\"M9 9h.01\" /> <path d=\"M15 9h.01\" />",
@@ -105,7 +108,7 @@ public partial class Unlock : IDisposable
     {
         // At any other stage than unlocking the page goes back to the start rather than showing a screen that
         // no longer applies.
-        if (Session.Stage != Stage.Unlocking)
+        if (Session.Stage != Stage.Locked)
         {
             Navigation.NavigateTo("/", replace: true);
             return;
@@ -168,7 +171,7 @@ public partial class Unlock : IDisposable
 
     async Task OfferBiometricsAsync()
     {
-        if (Session.Stage != Stage.Unlocking || !Session.UsesBiometrics || IsWaiting || _isOpening) return;
+        if (Session.Stage != Stage.Locked || !Session.UsesBiometrics || IsWaiting || _isOpening) return;
         await UnlockWithBiometricsAsync();
     }
 
@@ -179,7 +182,7 @@ public partial class Unlock : IDisposable
         Unlocking result;
         try
         {
-            result = await Session.UnlockAsync(_passcode);
+            result = await Session.UnlockAsync(_passcode, CancellationToken.None);
         }
         finally
         {
@@ -195,7 +198,7 @@ public partial class Unlock : IDisposable
         Unlocking result;
         try
         {
-            result = await Session.UnlockWithBiometricsAsync();
+            result = await Session.UnlockWithBiometricsAsync(CancellationToken.None);
         }
         finally
         {
@@ -203,7 +206,7 @@ public partial class Unlock : IDisposable
         }
 
         // When biometrics are no longer in use, the passcode field is shown and says why it is there.
-        if (result == Unlocking.NeedsPassword && !Session.UsesBiometrics)
+        if (result == Unlocking.Cancelled && !Session.UsesBiometrics)
         {
             _isTyping = true;
             _error = Messages.Unlock.BiometricsDropped;
@@ -216,14 +219,14 @@ public partial class Unlock : IDisposable
     {
         switch (result)
         {
-            case Unlocking.Unlocked:
+            case Unlocking.Opened:
                 Navigation.NavigateTo("/chats", replace: true);
                 return;
-            case Unlocking.LedAway:
+            case Unlocking.Erased:
                 Navigation.NavigateTo("/welcome", replace: true);
                 return;
-            case Unlocking.Rejected:
-                Haptics.Play(Haptic.Rejected);
+            case Unlocking.WrongPasscode:
+                Haptics.Play(Haptic.Error);
                 _error = Session.AttemptsBeforeErase is { } attempts
                     ? Messages.Unlock.Wrong + " " + Messages.Format(Messages.Unlock.AttemptsLeft, attempts)
                     : Messages.Unlock.Wrong;

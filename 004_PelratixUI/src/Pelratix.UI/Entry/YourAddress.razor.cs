@@ -33,7 +33,7 @@ public class YourAddress : ComponentBase, IDisposable
 
     protected override void OnInitialized()
     {
-        if (Session.Stage != Stage.Addressed || Session.Relay is null)
+        if (Session.Stage != Stage.Onboarding || Session.Relay is null)
         {
             Navigation.NavigateTo("/", forceLoad: false, replace: true);
             return;
@@ -62,7 +62,7 @@ public class YourAddress : ComponentBase, IDisposable
     private async Task StartBurnerAsync()
     {
         // No passcode — a burner keeps nothing worth guarding.
-        await Session.FinishAsync(passcode: null);
+        await Session.FinishAsync(passcode: null, CancellationToken.None);
         Navigation.NavigateTo("/chats", forceLoad: false, replace: true);
     }
 

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Pelratix.UI.Glass;
 
 /// <summary>A stroke icon, an SVG drawn on the current text colour from the shape the caller passes. Sizes and colours arrive as classes, since Tailwind discovers utilities by reading source.</summary>
-public class Icon : ComponentBase
+public partial class Icon : ComponentBase
 {
     /// <summary>The inner SVG elements of the 24-unit viewBox: paths and their primitives, drawing in currentColor.</summary>
     [Parameter, EditorRequired]

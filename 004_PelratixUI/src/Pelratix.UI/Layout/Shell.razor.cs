@@ -5,6 +5,7 @@ using Pelratix.Core.Calls;
 using Pelratix.Core.Telephony;
 using Pelratix.UI.Chats;
 using Pelratix.UI.Design;
+using Button = Pelratix.UI.Design.Button;
 using Pelratix.UI.Entry;
 using Pelratix.UI.Platform.Media;
 using Microsoft.AspNetCore.Components;
@@ -70,8 +71,8 @@ public class Shell : LayoutComponentBase, IDisposable
 
     /// <summary>Whether the call on the stage has something to show, which decides between a video and a voice call.</summary>
     private bool HasVideo =>
-        Shown is Call { HasVideo: true, IsOver: false } call && call.State != CallState.AwaitingAccept ||
-        Shown is GroupCall group && group.HasVideo && !group.IsOver && group.State == GroupCallState.Connected;
+        Shown is Call { HasVideo: true, IsOver: false } call && call.State != CallState.Ringing ||
+        Shown is GroupCall group && group.HasVideo && !group.IsOver && group.State == GroupCallState.Joined;
 
     /// <summary>The call the stage is showing full: a live call decides alone, an ended one only when nothing is live.</summary>
     private object? Shown =>
@@ -210,9 +211,9 @@ public class Shell : LayoutComponentBase, IDisposable
         if (Session.Stage != Stage.Open)
             _ = Photos.ForgetAsync();
 
-        if (Session.Stage is Stage.Supervised && !at.StartsWith("unlock", StringComparison.Ordinal))
+        if (Session.Stage is Stage.Locked && !at.StartsWith("unlock", StringComparison.Ordinal))
             Navigation.NavigateTo("/unlock", forceLoad: false, replace: true);
-        else if (Session.Stage is Stage.Unlinked && Session.WasUnlinked
+        else if (Session.Stage is Stage.Welcome && Session.WasUnlinked
             && !at.StartsWith("unlinked", StringComparison.Ordinal) && !at.StartsWith("link", StringComparison.Ordinal))
             Navigation.NavigateTo("/unlinked", forceLoad: false, replace: true);
 

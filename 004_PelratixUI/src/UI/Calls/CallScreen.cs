@@ -81,7 +81,7 @@ public class CallScreen : ComponentBase, IDisposable
         {
             SafetyNumber? number = Check.Peer == Call.Peer ? _number : null;
 
-            return number is not null && Call.State == CallState.Live
+            return number is not null && Call.State == CallState.Active
                 ? new VoiceCall.ReadAloud(number,
                     EventCallback.Factory.Create(this, MatchAsync),
                     EventCallback.Factory.Create(this, Mismatch))
@@ -113,7 +113,7 @@ public class CallScreen : ComponentBase, IDisposable
     {
         if (_contact?.Address == Call.Peer || Session.Archive is not { } archive) return;
 
-        _contact = await archive.ContactAsync(Call.Peer);
+        _contact = await archive.ContactAsync(Call.Peer, CancellationToken.None);
         _number = null;
         _numbering = null;
     }
@@ -144,7 +144,7 @@ public class CallScreen : ComponentBase, IDisposable
     {
         string call = Call.Id.ToString();
 
-        if (_listedFor == call || Call.State != CallState.Live || !Media.IsOpen || Call.HasVideo) return;
+        if (_listedFor == call || Call.State != CallState.Active || !Media.IsOpen || Call.HasVideo) return;
         _listedFor = call;
         await ListDevicesAsync();
         StateHasChanged();
@@ -154,25 +154,25 @@ public class CallScreen : ComponentBase, IDisposable
     /// What there is to hear with, and what there is to speak into, as far as
     /// the browser will say.
     /// </summary>
-    private async Task ListDevicesAsync() => _devices = await Devices.ListAsync();
+    private async Task ListDevicesAsync() => _devices = await Devices.ListAsync(CancellationToken.None);
 
     /// <summary>A new choice takes effect on the line at once, so the list is brought up to date too.</summary>
     private async Task UseMicrophoneAsync(string id)
     {
-        await Devices.UseMicrophoneAsync(id);
+        await Devices.UseMicrophoneAsync(id, CancellationToken.None);
 
         _devices = _devices with { Microphone = id };
     }
 
     private async Task UseSpeakerAsync(string id)
     {
-        await Devices.UseSpeakerAsync(id);
+        await Devices.UseSpeakerAsync(id, CancellationToken.None);
 
         _devices = _devices with { Speaker = id };
     }
 
     /// <summary>The way in, while you are on the line still.</summary>
-    private EventCallback Verify => Call.State != CallState.Live
+    private EventCallback Verify => Call.State != CallState.Active
         ? default
         : EventCallback.Factory.Create(this, () => Check.Begin(Call.Peer));
 
@@ -263,10 +263,10 @@ public class CallScreen : ComponentBase, IDisposable
         this.Check.End();
 
         await (this.Session.Correspondence?.VerifyAsync(
-                this.Call.Peer) ?? Task.CompletedTask);
+                this.Call.Peer, CancellationToken.None) ?? Task.CompletedTask);
 
         this._contact = this.Session.Archive is { } archive
-                ? await archive.ContactAsync(this.Call.Peer)
+                ? await archive.ContactAsync(this.Call.Peer, CancellationToken.None)
                 : this._contact;
 
         this._verified = Contacts.VerifyStage.Verified;
@@ -276,7 +276,7 @@ public class CallScreen : ComponentBase, IDisposable
 
         if (this._verified is Contacts.VerifyStage.Verified)
         {
-            this.Haptics.Play(Haptic.Ok);
+            this.Haptics.Play(Haptic.Success);
         }
     }
 
@@ -311,7 +311,7 @@ public class CallScreen : ComponentBase, IDisposable
             builder.AddComponentParameter(13, "OnCallAgain", EventCallback.Factory.Create(this, CallAgainAsync));
             builder.AddComponentParameter(14, "OnRetryThroughRelay", EventCallback.Factory.Create(this, RetryThroughRelayAsync));
             builder.AddComponentParameter(15, "OnWrite", EventCallback.Factory.Create(this, WriteAsync));
-            builder.AddComponentParameter(16, "OnVoice", Call.Ending != CallEnding.Completed
+            builder.AddComponentParameter(16, "OnVoice", Call.Ending != CallEnding.Hangup
                 ? EventCallback.Factory.Create(this, LeaveVoiceAsync)
                 : default);
             builder.AddComponentParameter(17, "OnClose", OnDismiss);
@@ -322,7 +322,7 @@ public class CallScreen : ComponentBase, IDisposable
             builder.OpenComponent<RingingCall>(18);
             builder.AddComponentParameter(19, "Title", Title);
             builder.AddComponentParameter(20, "Seed", Call.Peer.Symbols);
-            builder.AddComponentParameter(21, "IsVerified", _contact?.IsVerified);
+            builder.AddComponentParameter(21, "IsVerified", _contact?.VerifiedAt.HasValue);
             builder.AddComponentParameter(22, "Status", Status);
             builder.AddComponentParameter(23, "OnDecline", EventCallback.Factory.Create(this, Media.DeclineAsync));
             builder.AddComponentParameter(24, "OnWrite", EventCallback.Factory.Create(this, DeclineAndWriteAsync));
@@ -354,7 +354,7 @@ public class CallScreen : ComponentBase, IDisposable
             builder.OpenComponent<VoiceCall>(42);
             builder.AddComponentParameter(43, "Title", Title);
             builder.AddComponentParameter(44, "Seed", Call.Peer.Symbols);
-            builder.AddComponentParameter(45, "IsVerified", _contact?.IsVerified);
+            builder.AddComponentParameter(45, "IsVerified", _contact?.VerifiedAt.HasValue);
             builder.AddComponentParameter(46, "Transport", CallText.Transport(Call, Media.IsRelayed));
             builder.AddComponentParameter(47, "Status", Status);
             builder.AddComponentParameter(48, "IsWaiting", IsWaiting);

@@ -4,4 +4,4 @@ namespace Pelratix.UI.Chat;
 /// What the pending card shows while its video is being read and packed: a still of the clip,
 /// the length found, and how far the preparation has got.
 /// </summary>
-public sealed record VideoPreparing(string? Poster, TimeSpan Length, int Percent);
+public record struct VideoPreparing(string? Poster, TimeSpan Length, int Percent);

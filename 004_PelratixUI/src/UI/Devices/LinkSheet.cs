@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Pelratix.UI.Design;
+using Button = Pelratix.UI.Design.Button;
+using TextField = Pelratix.UI.Design.TextField;
 using Pelratix.Client.Sessions;
 using System;
 using System.Threading;
@@ -37,7 +39,7 @@ public class LinkSheet : ComponentBase, IDisposable
 	[Inject] private Session Session { get; set; } = null!;
     
     private string ConfirmLabel => Session.UsesBiometrics
-                    ? Session.Biometry is BiometryKind.Face or BiometryKind.FaceMac or BiometryKind.WindowsHello
+                    ? Session.Biometry is BiometryKind.FaceId or BiometryKind.TouchId or BiometryKind.WindowsHello
                         ? Messages.Format(Messages.Devices.ConfirmWith, Words.BiometryName.Of(Session.Biometry))
                         : Messages.Devices.ConfirmWithBiometrics
                     : Messages.Protection.BiometricsConfirm;
@@ -91,13 +93,13 @@ public class LinkSheet : ComponentBase, IDisposable
     {
 		if (_passcode.Length == 0) return;
 
-		bool isConfirmed = await Session.ConfirmsAsync(_passcode);
+		bool isConfirmed = await Session.ConfirmsAsync(_passcode, CancellationToken.None);
 		await FinishAsync(isConfirmed);
 	}
 
     private async Task LinkWithBiometricsAsync()
     {
-        bool isConfirmed = await Session.ConfirmWithBiometricsAsync();
+        bool isConfirmed = await Session.ConfirmWithBiometricsAsync(CancellationToken.None);
         await FinishAsync(isConfirmed);
     }
 
@@ -110,7 +112,7 @@ public class LinkSheet : ComponentBase, IDisposable
             && isInvitationReached
             && isCodeDisplayed;
         bool isLinked = canBeSent
-            && await Session.LinkAsync(invitation!);
+            && await Session.LinkAsync(invitation!, CancellationToken.None);
 
 		_passcode = string.Empty;
 		if (isLinked == false)

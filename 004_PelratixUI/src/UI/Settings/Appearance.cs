@@ -48,7 +48,7 @@ public sealed class Appearance
     /// a temporary account is awaited, else the default.
     /// </summary>
     public int Palette =>
-        session.Stage is not Stage.Ready
+        session.Stage is not Stage.Open
             ? (session.WaitingTemporaryExpiresAt is not null ? 1000 : DefaultPalette)
         : session.Theme is 1000 ||
           Palettes.Contains(session.Theme) ? session.Theme
@@ -76,7 +76,7 @@ public sealed class Appearance
     /// </summary>
     public async ValueTask ChoosePaletteAsync(int palette)
     {
-        if (!Palettes.Contains(palette) || session.Stage is not Stage.Ready)
+        if (!Palettes.Contains(palette) || session.Stage is not Stage.Open)
             return;
 
         await session.SetThemeAsync(palette, CancellationToken.None);
@@ -121,7 +121,7 @@ public sealed class Appearance
     /// </summary>
     private async ValueTask AdoptDevicePaletteAsync()
     {
-        if (session.Stage is not Stage.Ready || session.IsBurner || session.Theme is not 0 ||
+        if (session.Stage is not Stage.Open || session.IsBurner || session.Theme is not 0 ||
             DevicePalette is not { } palette)
             return;
 

@@ -1,12 +1,10 @@
 using Pelratix.Client.Sessions;
 using Pelratix.Core.Conversations;
 using Pelratix.UI.Glass;
-using Pelratix.UI.Home;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
-using Messages = Pelratix.UI.Messages.Messages;
 
 namespace Pelratix.UI.Settings;
 
@@ -39,7 +37,7 @@ public class BlockedPage : ComponentBase, IDisposable
 	/// <inheritdoc />
 	protected override async Task OnInitializedAsync()
 	{
-		if (Session.Stage is not Stage.Ready)
+		if (Session.Stage is not Stage.Open)
 		{
 			Navigation.NavigateTo("/", replace: true);
 			return;

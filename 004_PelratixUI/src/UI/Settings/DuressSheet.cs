@@ -3,7 +3,6 @@ using Pelratix.UI.Glass;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Messages = Pelratix.UI.Messages.Messages;
 
 namespace Pelratix.UI.Settings;
 

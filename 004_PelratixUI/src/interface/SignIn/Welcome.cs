@@ -1,5 +1,6 @@
 using Pelratix.Client.Sessions;
 using Pelratix.UI.Design;
+using Pelratix.UI.Entry;
 using Pelratix.UI.Glass;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

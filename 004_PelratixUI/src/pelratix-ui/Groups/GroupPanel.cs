@@ -10,7 +10,6 @@ using Pelratix.UI.Layout;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Session = Pelratix.Client.Sessions.Session;
 
 namespace Pelratix.UI.Groups;
 
@@ -130,16 +129,16 @@ public partial class GroupPanel : ComponentBase, IDisposable
     {
         if (Session.Archive is not { } archive) return;
 
-        _group = await archive.GroupAsync(GroupId);
+        _group = await archive.GroupAsync(GroupId, CancellationToken.None);
         if (_group is null) return;
 
         var contacts = new Dictionary<Address, Contact>();
         foreach (var member in _group.Members)
-            if (await archive.ContactAsync(member) is { } contact) contacts[member] = contact;
+            if (await archive.ContactAsync(member, CancellationToken.None) is { } contact) contacts[member] = contact;
         _contacts = contacts;
 
         HashSet<Address> blocked = new();
-        foreach (var address in (await archive.BlockedAsync()).Select(blocked => blocked.Address)) blocked.Add(address);
+        foreach (var address in (await archive.BlockedAsync(CancellationToken.None)).Select(blocked => blocked.Address)) blocked.Add(address);
         _blocked = blocked;
     }
 
@@ -155,7 +154,7 @@ public partial class GroupPanel : ComponentBase, IDisposable
     private void Close() => _asking = Asking.None;
 
     private Task OpenMuteAsync(MouseEventArgs click) =>
-        _muteMenu?.OpenAsync(_muteRow, click.Detail == 0, overBackdrop: true) ?? Task.CompletedTask;
+        _muteMenu?.OpenAsync(_muteRow, click.Detail == 0) ?? Task.CompletedTask;
 
     private async Task PickAsync(Address member, MouseEventArgs click)
     {
@@ -172,14 +171,14 @@ public partial class GroupPanel : ComponentBase, IDisposable
         _asking = Asking.None;
         return string.IsNullOrWhiteSpace(name) || Session.Correspondence is not { } correspondence
             ? Task.CompletedTask
-            : correspondence.Groups.RenameAsync(GroupId, name);
+            : correspondence.Groups.RenameAsync(GroupId, name, CancellationToken.None);
     }
 
     private Task SetLifetimeAsync(TimeSpan? lifetime) =>
-        Session.Correspondence is not { } correspondence ? Task.CompletedTask : correspondence.Groups.SetLifetimeAsync(GroupId, lifetime);
+        Session.Correspondence is not { } correspondence ? Task.CompletedTask : correspondence.Groups.SetLifetimeAsync(GroupId, lifetime, CancellationToken.None);
 
     private Task MuteAsync(MuteChoice choice) =>
-        Session.MuteAsync(GroupId, Muting.Until(choice, Now));
+        Session.MuteAsync(GroupId, Muting.Until(choice, Now), CancellationToken.None);
 
     private async Task WriteAsync()
     {
@@ -187,7 +186,7 @@ public partial class GroupPanel : ComponentBase, IDisposable
 
         // Talking takes knowing; writing's the first word.
         if (Session.Correspondence is { } correspondence)
-            await correspondence.AddAsync(member);
+            await correspondence.AddAsync(member, CancellationToken.None);
 
         Navigation.NavigateTo("/chat/" + member.Symbols);
     }
@@ -201,20 +200,20 @@ public partial class GroupPanel : ComponentBase, IDisposable
     {
         _asking = Asking.None;
         if (_picked is { } member && Session.Correspondence is { } correspondence)
-            await correspondence.Groups.PromoteAsync(GroupId, member);
+            await correspondence.Groups.PromoteAsync(GroupId, member, CancellationToken.None);
     }
 
     private async Task BlockAsync()
     {
         _asking = Asking.None;
-        if (_picked is { } member) await Session.BlockAsync(member);
+        if (_picked is { } member) await Session.BlockAsync(member, CancellationToken.None);
     }
 
     private async Task UnblockAsync()
     {
         _asking = Asking.None;
         if (_picked is not { } member) return;
-        await Session.UnblockAsync(member);
+        await Session.UnblockAsync(member, CancellationToken.None);
         _unblocked = new object();
     }
 
@@ -222,7 +221,7 @@ public partial class GroupPanel : ComponentBase, IDisposable
     {
         if (_picked is not { } member) return;
 
-        bool taken = await Session.ReportAsync(member, choice.Reason, Array.Empty<Message>(), GroupId, choice.IsBlocking);
+        bool taken = await Session.ReportAsync(member, choice.Reason, Array.Empty<Message>(), GroupId, choice.IsBlocking, CancellationToken.None);
         _asking = Asking.None;
         _reportOutcome = new ReportOutcome(taken);
     }
@@ -231,19 +230,19 @@ public partial class GroupPanel : ComponentBase, IDisposable
     {
         _asking = Asking.None;
         if (_picked is { } member && Session.Correspondence is { } correspondence)
-            await correspondence.Groups.RemoveAsync(GroupId, member);
+            await correspondence.Groups.RemoveAsync(GroupId, member, CancellationToken.None);
     }
 
     private async Task ClearAsync()
     {
         _asking = Asking.None;
-        await Session.ClearAsync(GroupId);
+        await Session.ClearAsync(GroupId, CancellationToken.None);
     }
 
     private async Task DeleteAsync()
     {
         _asking = Asking.None;
-        if (await Session.ForgetAsync(GroupId)) Navigation.NavigateTo("/chats", forceLoad: true);
+        if (await Session.ForgetAsync(GroupId, CancellationToken.None)) Navigation.NavigateTo("/chats", forceLoad: true);
     }
 
     private async Task LeaveAsync()
@@ -252,7 +251,7 @@ public partial class GroupPanel : ComponentBase, IDisposable
 
         // Leaving writes for everyone else to learn of, so the page goes first and the
         // message after it.
-        Task leaving = Session.Correspondence?.Groups.LeaveAsync(GroupId) ?? Task.CompletedTask;
+        Task leaving = Session.Correspondence?.Groups.LeaveAsync(GroupId, CancellationToken.None) ?? Task.CompletedTask;
         await OnClose.InvokeAsync();
         await leaving;
     }

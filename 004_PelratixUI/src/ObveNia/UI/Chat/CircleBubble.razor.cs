@@ -23,7 +23,7 @@ public partial class CircleBubble : ComponentBase
     private bool _isPlaying;
 
     private string Time => Times.Clock((Message.Letter as VideoNote)?.Duration ?? TimeSpan.Zero);
-    private bool IsUnplayed => Message is { Direction: Direction.InBound, IsPlayed: false };
+    private bool IsUnplayed => Message is { Direction: Direction.Incoming, IsPlayed: false };
 
     protected override async Task OnParametersSetAsync()
     {

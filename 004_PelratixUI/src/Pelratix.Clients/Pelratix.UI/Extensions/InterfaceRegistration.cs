@@ -33,7 +33,7 @@ public static class InterfaceRegistration
         services.TryAddScoped<IVoicePlayer, BrowserVoicePlayer>();
         services.AddScoped<VoicePlayback>();
         services.TryAddScoped<ISounds, BrowserSounds>();
-        services.TryAddSingleton(new Pelratix.UI.Platform.Checks.SelfCheckRun(requested: false));
+        services.TryAddSingleton(new Pelratix.UI.Platform.Checks.SelfCheckRun(isRequested: false));
         services.AddScoped<Pelratix.UI.Platform.Checks.SelfCheck>();
         services.AddScoped<Appearance>();
         services.AddScoped<WindowSize>();

@@ -16,12 +16,12 @@ public static class CallText
     /// </summary>
     public static string Progress(Call call, DateTimeOffset now) => call.State switch
     {
-        CallState.Offered when call.IsAnsweredAway => Messages.Calls.AnsweredAway,
-        CallState.Offered => Messages.Calls.Calling,
-        CallState.Ringing when call.IsAnsweredAway => Messages.Calls.AnsweredAway,
-        CallState.Ringing => Messages.Calls.Ringing,
+        CallState.Dialing when call.IsAnsweredAway => Messages.Calls.AnsweredAway,
+        CallState.Dialing => Messages.Calls.Calling,
+        CallState.Alerting when call.IsAnsweredAway => Messages.Calls.AnsweredAway,
+        CallState.Alerting => Messages.Calls.Ringing,
         CallState.Connecting => Messages.Calls.Connecting,
-        CallState.Incoming => call.HasVideo ? Messages.Calls.IncomingVideo : Messages.Calls.Incoming,
+        CallState.Ringing => call.HasVideo ? Messages.Calls.IncomingVideo : Messages.Calls.Incoming,
         _ => Times.Duration(now - (call.ConnectedAt ?? now)),
     };
 
@@ -46,7 +46,7 @@ public static class CallText
     /// promised or declined.
     /// </summary>
     public static bool IsKept(Call call) =>
-        call.IsOver && call.IsOffered && !call.IsOutgoing && call.Ending is CallEnding.Promised or CallEnding.Declined;
+        call.IsOver && call.IsOffered && !call.IsOutgoing && call.Ending is CallEnding.Missed or CallEnding.Declined;
 
     /// <summary>
     /// Whether a declined call can be tried again through the relay — only when it was not relayed

@@ -3,7 +3,6 @@ namespace Pelratix.UI.Calls;
 using Pelratix.Client.Sessions;
 using Pelratix.Core.Ports;
 using Pelratix.UI.Glass;
-using Pelratix.UI.Layout.Chrome;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -35,7 +34,7 @@ public class CallsPage : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        IArchive? archive = Session.Stage == Stage.Connected ? Session.Archive : null;
+        IArchive? archive = Session.Stage == Stage.Open ? Session.Archive : null;
         if (archive is null)
         {
             Navigation.NavigateTo("/", replace: true);

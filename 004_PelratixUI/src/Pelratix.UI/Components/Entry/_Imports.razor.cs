@@ -3,7 +3,6 @@ using Pelratix.UI.Glass;
 using Pelratix.UI.Words;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Pelratix.UI.Actions;
 using Pelratix.UI.Chats;
 
 namespace Pelratix.UI.Chats;

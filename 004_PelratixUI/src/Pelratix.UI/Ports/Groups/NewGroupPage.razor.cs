@@ -1,5 +1,4 @@
 using Pelratix.Client.Sessions;
-using Pelratix.Core.Client;
 using Pelratix.Core.Conversations;
 using Pelratix.Core.Identities;
 using Pelratix.Core.Messaging;
@@ -55,7 +54,7 @@ public partial class NewGroupPage : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        if (Session.Stage != Stage.Ready ||
+        if (Session.Stage != Stage.Open ||
             Session.Archive is not { } archive)
         {
             Navigation.NavigateTo("/", replace: true);
@@ -75,12 +74,12 @@ public partial class NewGroupPage : ComponentBase
         }
 
         var group = GroupId is { } id
-            ? await archive.GroupAsync(id)
+            ? await archive.GroupAsync(id, CancellationToken.None)
             : null;
-        var contacts = (await archive.DialoguesAsync())
+        var contacts = (await archive.DialoguesAsync(CancellationToken.None))
             .Select(d => d.Contact)
             .OfType<Contact>()
-            .Where(c => !c.IsBlocked);
+            .Where(c => !c.BlockedAt.HasValue);
 
         _draft = new GroupDraft(contacts, group);
     }
@@ -129,7 +128,7 @@ public partial class NewGroupPage : ComponentBase
             return;
         }
 
-        await correspondence.Groups.AddAsync(id, _draft.Chosen);
+        await correspondence.Groups.AddAsync(id, _draft.Chosen, CancellationToken.None);
 
         Navigation.NavigateTo($"/group/{id}?info=1");
     }
@@ -144,7 +143,7 @@ public partial class NewGroupPage : ComponentBase
         }
 
         var group = await correspondence.Groups.CreateAsync(
-            _name.Trim(), _draft.Chosen);
+            _name.Trim(), _draft.Chosen, CancellationToken.None);
         if (group is null)
         {
             _error = Messages.Chats.Unreachable;
@@ -153,7 +152,7 @@ public partial class NewGroupPage : ComponentBase
 
         // Applying the default lifetime must not keep the chooser waiting
         // on the way to the new group.
-        var applying = Session.ApplyDefaultLifetimeAsync(group.Id);
+        var applying = Session.ApplyDefaultLifetimeAsync(group.Id, CancellationToken.None);
 
         Navigation.NavigateTo($"/group/{group.Id}");
         await applying;

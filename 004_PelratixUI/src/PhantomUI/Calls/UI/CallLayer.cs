@@ -3,7 +3,6 @@ using Pelratix.Core.Calls;
 using Pelratix.Core.Conversations;
 using Pelratix.Core.Identities;
 using Pelratix.Core.Telephony;
-using Pelratix.UI.Language;
 using Pelratix.UI.Words;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -91,10 +90,10 @@ public partial class CallLayer : ComponentBase, IDisposable
         if (!Session.IsAway)
             return;
 
-        if (Current is { State: CallState.Created } call)
+        if (Current is { State: CallState.Ringing } call)
             Presentation.Expand(call);
 
-        if (Session.Conference?.Current is { State: GroupCallState.Created } meeting)
+        if (Session.Conference?.Current is { State: GroupCallState.Ringing } meeting)
             Presentation.Expand(meeting);
     }
 
@@ -112,16 +111,16 @@ public partial class CallLayer : ComponentBase, IDisposable
         foreach (var call in new[] { Current, Waiting }.OfType<Pelratix.Core.Calls.Call>()
                                                        .Where(call => !_names.ContainsKey(call.Peer)))
         {
-            var contact = await archive.ContactAsync(call.Peer);
+            var contact = await archive.ContactAsync(call.Peer, CancellationToken.None);
 
             _names[call.Peer] = contact?.Title ?? call.Peer.Short;
         }
 
-        if (Session.Conference?.Current is { State: GroupCallState.Created } meeting
+        if (Session.Conference?.Current is { State: GroupCallState.Ringing } meeting
             && _ringing?.Id != meeting.Id
-            && await archive.GroupAsync(meeting.Group) is { } group)
+            && await archive.GroupAsync(meeting.Group, CancellationToken.None) is { } group)
         {
-            var names = await Session.NamesAsync([meeting.Caller]);
+            var names = await Session.NamesAsync([meeting.Caller], CancellationToken.None);
 
             var size = Counts.Of(group.Members.Count,
                 Messages.Groups.MemberOne, Messages.Groups.MemberFew, Messages.Groups.MemberMany);

@@ -47,7 +47,7 @@ public class Segmented<TValue> : ComponentBase
     private System.Threading.Tasks.Task ChooseAsync(TValue option)
     {
         // Choosing a setting is a nudge; keeping the current one is not.
-        Haptics.Play(Haptic.Nudge);
+        Haptics.Play(Haptic.Selection);
         return ValueChanged.InvokeAsync(option);
     }
 

@@ -31,7 +31,7 @@ public partial class GroupCallScreen : IDisposable
 
     IReadOnlyList<string> Seeds => [.. _group?.Members.Select(member => member.Symbols) ?? []];
 
-    bool IsVideo => Call is { HasVideo: true, IsOver: false, State: GroupCallState.Connected };
+    bool IsVideo => Call is { HasVideo: true, IsOver: false, State: GroupCallState.Joined };
 
     string Who => $"{_names(Call.Caller)} {Messages.Groups.CallingGroup} · {Counts.Of(_group?.Members.Count ?? 0, Messages.Groups.MemberOne, Messages.Groups.MemberFew, Messages.Groups.MemberMany)}";
 
@@ -49,9 +49,9 @@ public partial class GroupCallScreen : IDisposable
         get
         {
             var tiles = Call.Joined.Select(member => new GroupCallGrid.Tile("mesh-" + member.Symbols, member.Symbols, _names(member),
-                Mine: _names(member).StartsWith('#'), Local: false, Talking: Media!.Levels.GetValueOrDefault(member) > 0.08)).ToList();
+                IsAddress: _names(member).StartsWith('#'), IsSelf: false, IsSpeaking: Media!.Levels.GetValueOrDefault(member) > 0.08)).ToList();
             tiles.Add(new GroupCallGrid.Tile("mesh-local", Session!.Address?.Symbols ?? string.Empty, Messages.Groups.Self,
-                Mine: false, Local: true, Talking: false, Muted: Media!.IsMuted, Media.IsCameraOn));
+                IsAddress: false, IsSelf: true, IsSpeaking: false, IsMuted: Media!.IsMuted, Media.IsCameraOn));
             return tiles;
         }
     }
@@ -69,7 +69,7 @@ public partial class GroupCallScreen : IDisposable
     {
         if (_group?.Id != Call.Group && Session!.Archive is { } archive)
         {
-            _group = await archive.GroupAsync(Call.Group);
+            _group = await archive.GroupAsync(Call.Group, CancellationToken.None);
 
             // One batch for every member's name.
             _names = await Session.NamesAsync(_group?.Members ?? [], CancellationToken.None);

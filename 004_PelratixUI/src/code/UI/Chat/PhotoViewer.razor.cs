@@ -3,7 +3,7 @@ using Pelratix.UI.Layout;
 using Pelratix.UI.Glass;
 using Pelratix.UI.Platform.Media;
 using Pelratix.UI.Words;
-using Messages;
+using static Pelratix.UI.Messages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;

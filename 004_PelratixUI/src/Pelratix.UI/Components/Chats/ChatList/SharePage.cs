@@ -1,5 +1,7 @@
 using Pelratix.Client.Sessions;
 using Pelratix.UI.Design;
+using Moon = Pelratix.UI.Glass.Moon;
+using MoonGroup = Pelratix.UI.Glass.MoonGroup;
 using Pelratix.UI.Glass;
 using Pelratix.UI.Words;
 using Microsoft.AspNetCore.Components;
@@ -57,14 +59,14 @@ public class SharePage : ComponentBase, IAsyncDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        if (Session.Stage != Stage.Active)
+        if (Session.Stage != Stage.Open)
         {
             Navigation.NavigateTo("/", replace: true);
             return;
         }
         Inbox.Changed += OnChanged;
         _isOpened = true;
-        await Inbox.OpenAsync();
+        await Inbox.OpenAsync(CancellationToken.None);
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -206,7 +208,7 @@ public class SharePage : ComponentBase, IAsyncDisposable
             || line.Seeds.Any(seed => seed.Contains(query.Replace(" ", string.Empty, StringComparison.Ordinal), StringComparison.OrdinalIgnoreCase));
     }
 
-    private bool IsVerified(ChatLine line) => Inbox.Of(line.Key)?.Contact?.IsVerified == true;
+    private bool IsVerified(ChatLine line) => Inbox.Of(line.Key)?.Contact?.VerifiedAt.HasValue == true;
 
     private string VerifiedOf(ChatLine line)
     {

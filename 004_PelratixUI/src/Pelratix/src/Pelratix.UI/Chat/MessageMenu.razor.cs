@@ -71,9 +71,9 @@ public class MessageMenu : ComponentBase
     {
         return delivery switch
         {
-            Delivery.Read => Pelratix.UI.Messages.Groups.CopyDelivered,
-            Delivery.Delivered => Pelratix.UI.Messages.Groups.CopySent,
-            Delivery.Pending => Pelratix.UI.Messages.Groups.CopySending,
+            Delivery.Delivered => Pelratix.UI.Messages.Groups.CopyDelivered,
+            Delivery.Sent => Pelratix.UI.Messages.Groups.CopySent,
+            Delivery.Sending => Pelratix.UI.Messages.Groups.CopySending,
             _ => Pelratix.UI.Messages.Groups.CopyFailed,
         };
     }

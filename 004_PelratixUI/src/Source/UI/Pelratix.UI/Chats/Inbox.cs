@@ -184,7 +184,7 @@ public sealed class Inbox : IDisposable
     {
         var formerly = _watched;
         Watch();
-        if (_session.Stage != Stage.Unlocked)
+        if (_session.Stage != Stage.Open)
         {
             Forget();
             Changed?.Invoke();
@@ -214,7 +214,7 @@ public sealed class Inbox : IDisposable
     {
         OnRenderer(() =>
         {
-            if (message.Direction == Direction.Received
+            if (message.Direction == Direction.Incoming
                 && _typists.TryGetValue(KeyOf(message), out Typist? sender) && sender.Address == message.Peer)
                 StopTyping(KeyOf(message), sender.Hint);
             Reload();

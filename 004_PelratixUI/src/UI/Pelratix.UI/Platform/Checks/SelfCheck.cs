@@ -145,7 +145,7 @@ public sealed partial class SelfCheck(
     async Task<DeviceCheck> LoopAsync(CancellationToken cancellationToken)
     {
         // Same two peers either way: the phone's microphone into its own speaker.
-        if (!await mesh.OpenAsync([], relay: false, mute: false, cancellationToken))
+        if (!await mesh.OpenAsync([], isRelayOnly: false, hasVideo: false, cancellationToken))
         {
             return new DeviceCheck("call.loop", false, "the microphone could not be opened for a call");
         }
@@ -187,7 +187,7 @@ public sealed partial class SelfCheck(
 
         try
         {
-            var offer = await mesh.LinkAsync(Caller, relay: true, cancellationToken) ?? string.Empty;
+            var offer = await mesh.LinkAsync(Caller, initiates: true, cancellationToken) ?? string.Empty;
             var answer = await mesh.AnswerAsync(Callee, offer, cancellationToken);
             await mesh.AcceptAsync(Caller, answer, cancellationToken);
             await connected.Task.WaitAsync(Connecting, clock, cancellationToken);

@@ -43,7 +43,7 @@ public partial class NewChat : ComponentBase, IDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        if (Session.Stage is not Stage.Ready)
+        if (Session.Stage is not Stage.Open)
         {
             Navigation.NavigateTo("/", replace: true);
             return;
@@ -70,7 +70,7 @@ public partial class NewChat : ComponentBase, IDisposable
         StateHasChanged();
 
         ContactSearch result;
-        try { result = await Search.FindAsync(address); }
+        try { result = await Search.FindAsync(address, CancellationToken.None); }
         catch (Exception e) when (e is not OperationCanceledException) { result = new(ContactSearchOutcome.Unreachable, null); }
         if (asked != _asked) return;
 
@@ -93,7 +93,7 @@ public partial class NewChat : ComponentBase, IDisposable
     {
         if (_found is not { } found) return;
 
-        var apply = Session.ApplyDefaultLifetimeAsync(found.Address);
+        var apply = Session.ApplyDefaultLifetimeAsync(found.Address, CancellationToken.None);
         Navigation.NavigateTo("/chat/" + found.Address.Symbols);
         await apply;
     }

@@ -23,7 +23,7 @@ public class Switch : ComponentBase
         var wanted = change.Value is true;
         _shown = wanted;
         StateHasChanged();   // Render before awaiting, or this only goes back at the task's end.
-        Haptics.Play(Haptic.CrossOver);
+        Haptics.Play(Haptic.Light);
         await Task.Yield();  // The thumb moves before the answer comes back.
         await IsOnChanged.InvokeAsync(wanted);
         _shown = IsOn;

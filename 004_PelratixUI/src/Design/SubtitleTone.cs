@@ -1,0 +1,9 @@
+namespace Pelratix.UI.Design;
+
+/// <summary>The colour of a <see cref="NavBar"/>'s subtitle.</summary>
+public enum SubtitleTone
+{
+    Default,
+    Verified,
+    Warn,
+}

@@ -1,0 +1,35 @@
+namespace Pelratix.UI.Design;
+
+/// <summary>One of the app's own glyphs; <see cref="Glyphs.Markup"/> holds how each is drawn.</summary>
+public enum Glyph
+{
+    Alert,
+    Ban,
+    BellOff,
+    Check,
+    CheckDouble,
+    ChevronLeft,
+    ChevronRight,
+    Clock,
+    Crown,
+    Edit,
+    FaceId,
+    File,
+    Globe,
+    Image,
+    Laptop,
+    Link,
+    LogOut,
+    Mic,
+    MoonWane,
+    Phone,
+    PhoneOff,
+    Qr,
+    Search,
+    Settings,
+    UserMinus,
+    UserPlus,
+    Users,
+    Video,
+    X,
+}

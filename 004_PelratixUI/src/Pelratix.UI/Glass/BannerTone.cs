@@ -1,0 +1,8 @@
+namespace Pelratix.UI.Glass;
+
+/// <summary>The colour treatment of a <see cref="Banner"/>.</summary>
+public enum BannerTone
+{
+    Default,
+    Danger,
+}

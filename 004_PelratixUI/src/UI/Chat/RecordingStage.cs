@@ -1,0 +1,10 @@
+namespace Pelratix.UI.Chat;
+
+/// <summary>Where a voice recording stands.</summary>
+public enum RecordingStage
+{
+    Idle,
+    Holding,
+    Locked,
+    Review,
+}
