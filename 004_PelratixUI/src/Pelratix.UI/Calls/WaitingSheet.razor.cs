@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Components;
 
 namespace Pelratix.UI.Calls;
 
-/// <summary>A second call, ringing behind the one under way: end the current one and take it, or decline it.</summary>
+/// <summary>A second call, ringing behind the one under way: end the current one and take it, or decline it, perhaps to write instead. Only an answer, or the caller giving up, closes it.</summary>
 public partial class WaitingSheet : ComponentBase
 {
     [Parameter] public bool IsOpen { get; set; }

@@ -8,9 +8,12 @@ namespace Pelratix.UI.Settings;
 /// </summary>
 public partial class PasscodeSheet : ComponentBase
 {
+    private readonly string _errorId = $"passcode-error-{Guid.NewGuid():N}";
     private string _passcode = string.Empty;
     private string? _error;
+    private bool _isBusy;
     private bool _wasOpen;
+    private Glass.TextField? _field;
 
     [Parameter] public bool IsOpen { get; set; }
 
@@ -45,12 +48,24 @@ public partial class PasscodeSheet : ComponentBase
 
     protected override void OnParametersSet()
     {
-        if (IsOpen && !_wasOpen)
+        if (!IsOpen || _wasOpen)
         {
-            _passcode = string.Empty;
-            _error = null;
+            return;
         }
+
+        _passcode = string.Empty;
+        _error = null;
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        var justOpened = IsOpen && !_wasOpen;
         _wasOpen = IsOpen;
+
+        if (justOpened && _field is not null)
+        {
+            await _field.FocusAsync();
+        }
     }
 
     private void Type(string passcode)
@@ -59,9 +74,27 @@ public partial class PasscodeSheet : ComponentBase
         _error = null;
     }
 
+    /// <summary>Hands the passcode to the answer; a refusal is shown under the field, which is emptied for another try.</summary>
     private async Task AnswerAsync(Func<string, Task<string?>>? answer)
     {
-        if (answer is null || IsBlank) return;
-        _error = await answer(_passcode);
+        if (answer is null || IsBlank || _isBusy)
+        {
+            return;
+        }
+
+        _isBusy = true;
+        try
+        {
+            _error = await answer(_passcode);
+        }
+        finally
+        {
+            _isBusy = false;
+        }
+
+        if (_error is not null)
+        {
+            _passcode = string.Empty;
+        }
     }
 }
