@@ -35,6 +35,9 @@ export function mark(field, shown, row, owner) {
         owner.invokeMethodAsync('Select', start, end, x, y).catch(() => { });
     };
     document.addEventListener('selectionchange', selected);
+    // Enter sends (.NET's keydown) where the field says so; the line break it would type is kept out.
+    const entered = e => { if (e.key === 'Enter' && !e.shiftKey && !e.isComposing && field.dataset.send === 'enter') e.preventDefault(); };
+    field.addEventListener('keydown', entered);
 
     return {
         show(text, ends) {
@@ -63,6 +66,7 @@ export function mark(field, shown, row, owner) {
         },
         dispose() {
             document.removeEventListener('selectionchange', selected);
+            field.removeEventListener('keydown', entered);
         }
     };
 }

@@ -25,7 +25,7 @@ namespace Pelratix.UI.Chat;
 /// <summary>The conversation page for a contact or a group.</summary>
 [Route("/chat/{Symbols}")]
 [Route("/group/{GroupId:guid}")]
-public class ChatPage : ComponentBase, IAsyncDisposable
+public partial class ChatPage : ComponentBase, IAsyncDisposable
 {
 	private readonly HashSet<Guid> _revealed = new();
 	private const int PhotoSide = 2048;
