@@ -1,6 +1,7 @@
 using Pelratix.Client.Sessions;
 using Pelratix.Core.Conversations;
 using Pelratix.UI.Glass;
+using Pelratix.UI.Layout;
 using Pelratix.UI.Words;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -8,12 +9,12 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Pelratix.UI.Calls;
 
 /// <summary>
-/// The list pane of the calls: the recent calls, newest first, each opening its card. A placeholder until the
-/// screens' issue writes the list; <see cref="Of"/> is the row a call makes, which the card uses as well.
+/// The list pane of the calls: the switch back to the chats and the recent calls, newest first, each opening its
+/// card (a group call its group); <see cref="Of"/> is the row a call makes, which the card uses as well.
 /// </summary>
 public class CallList : ComponentBase, IDisposable
 {
-    private IReadOnlyList<CallLine> _lines = [];
+    private IReadOnlyList<CallLine>? _lines;
     private int _revision = -1;
 
     /// <summary>The key of the row whose card is open.</summary>
@@ -62,30 +63,55 @@ public class CallList : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.OpenElement(0, "nav");
-        builder.AddAttribute(1, "class", "flex min-h-0 flex-1 flex-col overflow-y-auto px-2");
-        builder.AddAttribute(2, "aria-label", Messages.Calls.Title);
-        foreach (CallLine line in _lines)
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "flex min-h-0 flex-1 flex-col");
+        builder.OpenElement(2, "h1");
+        builder.AddAttribute(3, "class", "m-0 truncate px-4 pt-3 pb-2 text-[22px]/7 font-semibold text-label");
+        builder.AddContent(4, Messages.Calls.Title);
+        builder.CloseElement();
+        builder.OpenComponent<PlaceSwitch>(5);
+        builder.AddComponentParameter(6, nameof(PlaceSwitch.IsCalls), true);
+        builder.CloseComponent();
+
+        builder.OpenElement(7, "nav");
+        builder.AddAttribute(8, "class", "flex min-h-0 flex-1 flex-col overflow-y-auto px-2");
+        builder.AddAttribute(9, "aria-label", Messages.Calls.Title);
+        if (_lines is { Count: 0 })
         {
-            builder.OpenComponent<ChatRow>(3);
-            builder.AddComponentParameter(4, nameof(ChatRow.Href), "/calls/" + Uri.EscapeDataString(line.Key));
-            builder.AddComponentParameter(5, nameof(ChatRow.Title), line.Title);
-            builder.AddComponentParameter(6, nameof(ChatRow.IsAddress), line.IsAddress);
-            builder.AddComponentParameter(7, nameof(ChatRow.Preview), line.Text);
-            builder.AddComponentParameter(8, nameof(ChatRow.PreviewShape), line.Shape);
-            builder.AddComponentParameter(9, nameof(ChatRow.Tone), line.IsMissed ? RowTone.Alarm : RowTone.Default);
-            builder.AddComponentParameter(10, nameof(ChatRow.Time), line.Time);
-            builder.AddComponentParameter(11, nameof(ChatRow.IsSelected), line.Key == Selected);
-            builder.AddComponentParameter(12, nameof(ChatRow.Avatar), (RenderFragment)(avatar =>
+            builder.OpenElement(10, "div");
+            builder.AddAttribute(11, "class", "flex flex-col items-center gap-2 px-6 pt-10 text-center");
+            builder.OpenElement(12, "h2");
+            builder.AddAttribute(13, "class", "m-0 text-empty-title");
+            builder.AddContent(14, Messages.Calls.None);
+            builder.CloseElement();
+            builder.OpenElement(15, "p");
+            builder.AddAttribute(16, "class", "m-0 text-body text-label-secondary");
+            builder.AddContent(17, Messages.Calls.NoneLead);
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+        foreach (CallLine line in _lines ?? [])
+        {
+            builder.OpenComponent<ChatRow>(18);
+            builder.AddComponentParameter(19, nameof(ChatRow.Href), (line.IsGroup ? "/group/" : "/calls/") + Uri.EscapeDataString(line.Key));
+            builder.AddComponentParameter(20, nameof(ChatRow.Title), line.Title);
+            builder.AddComponentParameter(21, nameof(ChatRow.IsAddress), line.IsAddress);
+            builder.AddComponentParameter(22, nameof(ChatRow.Preview), line.Text);
+            builder.AddComponentParameter(23, nameof(ChatRow.PreviewShape), line.Shape);
+            builder.AddComponentParameter(24, nameof(ChatRow.Tone), line.IsMissed ? RowTone.Alarm : RowTone.Default);
+            builder.AddComponentParameter(25, nameof(ChatRow.Time), line.Time);
+            builder.AddComponentParameter(26, nameof(ChatRow.IsSelected), line.Key == Selected);
+            builder.AddComponentParameter(27, nameof(ChatRow.Avatar), (RenderFragment)(avatar =>
             {
-                avatar.OpenComponent<Moon>(13);
-                avatar.AddComponentParameter(14, nameof(Moon.Seed), line.Seeds[0]);
-                avatar.AddComponentParameter(15, nameof(Moon.Size), 40);
+                avatar.OpenComponent<Moon>(28);
+                avatar.AddComponentParameter(29, nameof(Moon.Seed), line.Seeds[0]);
+                avatar.AddComponentParameter(30, nameof(Moon.Size), 40);
                 avatar.CloseComponent();
             }));
             builder.SetKey(line.Id);
             builder.CloseComponent();
         }
+        builder.CloseElement();
         builder.CloseElement();
     }
 }

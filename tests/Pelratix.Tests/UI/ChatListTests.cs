@@ -1,0 +1,55 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Pelratix.App;
+using Pelratix.Client.Sessions;
+using Pelratix.Core.Conversations;
+using Pelratix.Core.Identities;
+using Pelratix.Core.Messaging;
+using Pelratix.Tests.Client;
+using Pelratix.UI.Chats;
+
+namespace Pelratix.Tests.UI;
+
+public class ChatListTests(RelayFixture relay) : IClassFixture<RelayFixture>
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+
+    [Fact]
+    public async Task The_chat_list_shows_a_conversation_that_has_a_message()
+    {
+        var folder = Directory.CreateTempSubdirectory("pelratix-ui-").FullName;
+        try
+        {
+            await using var peer = await HostedSession.CreateAsync(relay.Endpoint);
+            await using (var context = new BunitContext())
+            {
+                context.JSInterop.Mode = JSRuntimeMode.Loose;
+                context.Services.AddPelratixHost(folder);
+                var session = context.Services.GetRequiredService<Session>();
+                await session.StartAsync(None);
+                await session.BeginAsync(false);
+                session.UseRelay(relay.Endpoint);
+                await session.FinishAsync(HostedSession.Passcode, None);
+                await RelayFixture.UntilAsync(() => session.Link.IsConnected, "signed in to the relay");
+                Address b = peer.Session.Address!.Value;
+                await RelayFixture.UntilAsync(() => relay.HasPrekey(b), "the peer's prekey published");
+                Assert.Equal(ContactSearchOutcome.Found, (await session.Correspondence!.AddAsync(b, None)).Outcome);
+                await session.Correspondence.SendAsync(b, new Note("hello from the list") { WrittenAt = DateTimeOffset.UtcNow }, None);
+
+                var list = context.Render<ChatList>();
+
+                list.WaitForAssertion(() =>
+                {
+                    var row = list.Find($"[data-chat='{b.Symbols}']");
+                    Assert.Contains(b.Short, row.TextContent);
+                    Assert.Contains("hello from the list", row.TextContent);
+                    Assert.Equal("/chat/" + b.Symbols, row.GetAttribute("href"));
+                }, TimeSpan.FromSeconds(10));
+            }
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
