@@ -5,12 +5,6 @@
 
     const call = (owner, name, ...args) => owner?.invokeMethodAsync(name, ...args).catch(() => { });
     const fromBase64 = text => Uint8Array.from(atob(text), c => c.charCodeAt(0));
-    const toBase64 = blob => new Promise((resolve, reject) => {
-        const reader = new FileReader();
-        reader.onload = () => resolve(reader.result.slice(reader.result.indexOf(',') + 1));
-        reader.onerror = () => reject(reader.error);
-        reader.readAsDataURL(blob);
-    });
     const stopAll = stream => stream?.getTracks().forEach(track => track.stop());
 
     // --- Levels: how loud a stream is, 0 to 1, reported on change. ---
@@ -212,14 +206,14 @@
 
         dismissKeyboard: () => document.activeElement?.blur?.(),
 
-        // The application put away (hidden) locks the session.
+        // The application put away (hidden) starts the wait before the session locks; back in view, or a new page, ends it.
         lockKeys(owner) {
             if (!locker)
-                document.addEventListener('visibilitychange', () => {
-                    if (document.visibilityState === 'hidden')
-                        call(locker, 'LockNow');
-                });
+                document.addEventListener('visibilitychange', () =>
+                    call(locker, document.visibilityState === 'hidden' ? 'Leave' : 'Return'));
             locker = owner;
+            if (document.visibilityState === 'visible')
+                call(locker, 'Return');
         },
 
         phone: {
@@ -365,7 +359,8 @@
                 stopAll(recorder.stream);
                 const mediaType = recorder.mimeType || chunks[0]?.type || 'audio/webm';
                 const blob = new Blob(chunks, { type: mediaType });
-                return blob.size ? { data: await toBase64(blob), mediaType, milliseconds } : null;
+                // The clip as a stream: an answer over a server circuit is too small to carry it whole.
+                return blob.size ? { data: DotNet.createJSStreamReference(blob), mediaType, milliseconds } : null;
             },
             cancel: endRecording
         },

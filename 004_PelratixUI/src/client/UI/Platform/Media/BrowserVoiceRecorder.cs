@@ -9,6 +9,9 @@ namespace Pelratix.UI.Platform.Media;
 /// </summary>
 public sealed class BrowserVoiceRecorder(IJSRuntime script) : IVoiceRecorder
 {
+    // The longest clip read back, as large as a file may be.
+    private const long Largest = 16 * 1024 * 1024;
+
     // The microphone refused: false.
     public async Task<bool> StartAsync(CancellationToken cancellationToken)
     {
@@ -29,17 +32,22 @@ public sealed class BrowserVoiceRecorder(IJSRuntime script) : IVoiceRecorder
     {
         Recorded? recorded = await script.InvokeAsync<Recorded?>("pelratix.voice.stop", cancellationToken);
 
-        return recorded is null
-            ? null
-            : new VoiceRecording(
-                Convert.FromBase64String(recorded.Data),
-                recorded.MediaType,
-                TimeSpan.FromMilliseconds(recorded.Milliseconds)
-            );
+        if (recorded is null)
+            return null;
+
+        // The clip comes as a stream: an answer over a server circuit is too small to carry it whole.
+        await using (recorded.Data)
+        {
+            await using Stream stream = await recorded.Data.OpenReadStreamAsync(Largest, cancellationToken);
+            using MemoryStream content = new();
+            await stream.CopyToAsync(content, cancellationToken);
+
+            return new VoiceRecording(content.ToArray(), recorded.MediaType, TimeSpan.FromMilliseconds(recorded.Milliseconds));
+        }
     }
 
     public async Task CancelAsync(CancellationToken cancellationToken) =>
         await script.InvokeVoidAsync("pelratix.voice.cancel", cancellationToken);
 
-    internal sealed record Recorded(string Data, string MediaType, double Milliseconds);
+    internal sealed record Recorded(IJSStreamReference Data, string MediaType, double Milliseconds);
 }

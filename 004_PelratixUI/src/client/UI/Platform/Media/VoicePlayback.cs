@@ -156,7 +156,8 @@ public sealed class VoicePlayback(IVoicePlayer player, TimeProvider clock) : IDi
             if (Current != asked || !IsPlaying)
                 return;
 
-            if (position is null)
+            // No clip, or the clip came to its end.
+            if (position is null || !position.IsPlaying)
             {
                 Current = null;
                 IsPlaying = false;
