@@ -80,6 +80,8 @@ public class VerifyDialog : ComponentBase
         }
 
         await messaging.VerifyAsync(_contact.Address, CancellationToken.None);
+        // The same name again, through the session, so the chat's title and panel learn of the change.
+        await Session.RenameAsync(_contact.Address, _contact.Name, CancellationToken.None);
         _contact = _contact with { VerifiedAt = Session.Clock.GetUtcNow() };
         await StageChanged.InvokeAsync(VerifyStage.Verified);
         await Task.Delay(Full);

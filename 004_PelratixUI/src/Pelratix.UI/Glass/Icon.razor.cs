@@ -40,7 +40,8 @@ public partial class Icon : ComponentBase
         builder.AddAttribute(9, "aria-label", Label);
         builder.AddAttribute(10, "aria-hidden", Label is null ? "true" : null);
         builder.AddAttribute(11, "focusable", "false");
-        builder.AddContent(12, (MarkupString)Shape);
+        // A shape written in a .razor attribute keeps its quotes as &quot;, which the SVG would not read.
+        builder.AddContent(12, (MarkupString)Shape.Replace("&quot;", "\"", StringComparison.Ordinal));
         builder.CloseElement();
     }
 }
