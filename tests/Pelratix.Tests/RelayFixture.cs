@@ -7,8 +7,8 @@ using Pelratix.Transport;
 namespace Pelratix.Tests;
 
 /// <summary>
-/// The stand-in relay, started in this process on a free port of loopback over plain http, so no
-/// certificate is needed; one per test class.
+/// The stand-in relay, started in this process on a free port of loopback over HTTPS with the machine's
+/// trusted development certificate (see .ci/run), as a person reaches it; one per test class.
 /// </summary>
 public sealed class RelayFixture : IAsyncLifetime
 {
@@ -18,7 +18,7 @@ public sealed class RelayFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _app = RelayServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+        _app = RelayServer.Build(["--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
         Endpoint = new RelayEndpoint(new Uri(_app.Urls.Single()));
     }

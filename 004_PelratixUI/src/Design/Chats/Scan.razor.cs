@@ -45,6 +45,7 @@ public partial class Scan : ComponentBase, IAsyncDisposable
 
     private DotNetObjectReference<Scan>? _self;
     private string? _note;
+    private string _pasted = "";
     private bool _isRefused, _isDone;
 
     /// <summary>

@@ -54,6 +54,7 @@ public class LinkSheet : ComponentBase, IDisposable
 		GC.SuppressFinalize(this);
 		_exchange?.Cancel();
 		_exchange?.Dispose();
+		_exchange = null; // A sheet still open when the page goes is closed after this, and cancels again.
 	}
 
 	protected override void OnParametersSet()
