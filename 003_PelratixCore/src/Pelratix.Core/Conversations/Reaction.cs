@@ -4,7 +4,7 @@ namespace Pelratix.Core.Conversations;
 
 /// <summary>Reaction — one reaction to another letter: the target
 /// message and the reaction text. Quiet and never kept.</summary>
-public sealed record Reaction(Guid Message, string Emoji) : Letter
+public sealed record Reaction(Guid Message, string? Emoji) : Letter
 {
     /// <summary>One reaction, at most 32 characters.</summary>
     public const int MaxLength = 32;

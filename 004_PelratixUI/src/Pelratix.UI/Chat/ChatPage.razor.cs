@@ -416,8 +416,8 @@ public partial class ChatPage : ComponentBase, IAsyncDisposable
 		StateHasChanged();
 	});
 
-	/// <summary>Searches the loaded slice as the find field changes.</summary>
-	private void Find(string? query) => _finding = Finding.Of(query ?? string.Empty, Conversation.Letters, null);
+	/// <summary>Searches the loaded slice as the find field changes; the field a closing Escape empties stays closed.</summary>
+	private void Find(string? query) => _finding = _finding is null ? null : Finding.Of(query ?? string.Empty, Conversation.Letters, null);
 
 	/// <summary>Closes the find sheet and forgets the shown match.</summary>
 	private void StopFinding()

@@ -201,6 +201,9 @@ public sealed partial class Conversation : IDisposable
         Typist = null;
         ReplyingTo = null;
         Editing = null;
+        // Read afresh on the next opening, with the draft this closing keeps.
+        Contact = null;
+        Group = null;
 
         Background.Forget(CommitRemovalAsync(), _log, "Deleting a letter for good");
     }

@@ -21,7 +21,7 @@ public partial class MessageRun : ComponentBase
 
     internal const string TailLeft = "M6.56 0C6.56 5.74 4.1 9.02 0 11.48C4.92 11.48 9.02 9.02 11.48 4.92L6.56 0Z";
 
-    private (Guid, Delivery, bool, int, bool)[] _drawn = [];
+    private (Guid, Delivery, bool, int, bool, DateTimeOffset?, double?)[] _drawn = [];
     private Guid? _drawnMark;
     private Guid? _drawnOpened;
     private (string? Name, string? Seed, string Around) _drawnAround;
@@ -97,7 +97,7 @@ public partial class MessageRun : ComponentBase
     private bool Remember()
     {
         var drawn = Run.Messages
-            .Select(message => (message.Id, message.Delivery, message.IsPlayed, message.Reached, Hidden: IsHidden?.Invoke(message) ?? false))
+            .Select(message => (message.Id, message.Delivery, message.IsPlayed, message.Reached, Hidden: IsHidden?.Invoke(message) ?? false, (message.Letter as Note)?.EditedAt, Gone?.Invoke(message)))
             .ToArray();
         var replies = string.Join('\u001f', Run.Messages.Select(message => (message.Letter as Note)?.ReplyTo is { } replyTo ? Quote?.Invoke(replyTo)?.Body : null));
         var reactions = string.Join('\u001f', Run.Messages.Select(message => string.Concat(message.Reactions.Select(reaction => reaction.From.Symbols + reaction.Emoji))));

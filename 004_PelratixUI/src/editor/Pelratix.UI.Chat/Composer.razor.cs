@@ -70,6 +70,20 @@ public partial class Composer : ComponentBase, System.IAsyncDisposable
 
     protected override void OnInitialized() => _text = Draft ?? string.Empty;
 
+    // An edit opening puts its words in the field and sets the draft aside until it ends; a reply or an edit takes the focus.
+    protected override void OnParametersSet()
+    {
+        if (Editing != _edited)
+        {
+            if (_edited is null) _setAside = _text;
+            _text = Editing ?? _setAside;
+            _edited = Editing;
+            _isFocusDue = Editing is not null;
+        }
+        _isFocusDue |= Replying is not null && !_wasReplying;
+        _wasReplying = Replying is not null;
+    }
+
     // The script reports where a selection stands. Its place is kept only while the selection is one
     // that can be formatted, and a place that has not changed does not redraw the screen.
     [JSInvokable]
@@ -145,7 +159,7 @@ public partial class Composer : ComponentBase, System.IAsyncDisposable
             _shownText = _text;
             await _marker.InvokeVoidAsync("show", _text, Ends(_text));
         }
-        catch (Exception ex) when (ex is JSDisconnectedException or TaskCanceledException)
+        catch (Exception ex) when (ex is JSDisconnectedException or TaskCanceledException || _isDisposed) // or a field replaced before the script reached it
         {
         }
     }
