@@ -130,6 +130,8 @@
             });
         peer.waiting.push(...early);
         mesh.peers.set(participant, peer);
+        // A tile drawn before its connection was made gets the picture now.
+        show(document.getElementById('mesh-' + participant), peer.remote, false);
         return peer;
     };
     const unlinkPeer = participant => {

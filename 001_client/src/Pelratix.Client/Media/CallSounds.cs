@@ -78,7 +78,7 @@ public sealed class CallSounds : IDisposable
 
         if (call?.IsOutgoing is false && call.State is CallState.Ringing) return Sound.Ringtone;
         if (meeting?.State is GroupCallState.Ringing) return Sound.Ringtone;
-        if (call?.IsOutgoing is true && call.State is CallState.Dialing) return Sound.Ringback;
+        if (call?.IsOutgoing is true && call.State is CallState.Dialing or CallState.Alerting) return Sound.Ringback;
 
         return null;
     }
@@ -111,7 +111,7 @@ public sealed class CallSounds : IDisposable
 
         public static Heard? Of(GroupCall? call) => call is null
             ? null
-            : new Heard(call.Id, call.State is GroupCallState.Joined, call.IsOver);
+            : new Heard(call.Id, call.ConnectedAt is not null, call.IsOver);
     }
 
     private void OnSessionChanged()

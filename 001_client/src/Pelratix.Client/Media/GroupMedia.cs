@@ -313,11 +313,14 @@ public sealed class GroupMedia : IAsyncDisposable
     {
         _opening++;
 
+        var wasOpen = _isOpen;
         if (_isOpen) _audio.End();
         _isOpen = false;
         _levels.Clear();
 
-        await _connection.CloseAsync(CancellationToken.None);
+        // Only media opened here is closed: a page that has gone would hold every other page's call up.
+        if (wasOpen)
+            await _connection.CloseAsync(CancellationToken.None);
     }
 
     /// <summary>

@@ -336,6 +336,7 @@ public sealed partial class CallMedia : IAsyncDisposable
     private async Task CloseAsync()
     {
         _opening++;
+        var wasOpen = _isOpen;
         if (_isOpen)
             _audio.End();
 
@@ -343,7 +344,9 @@ public sealed partial class CallMedia : IAsyncDisposable
         _hasRemoteDescription = false;
         _pendingOffer = null;
         _waitingCandidates.Clear();
-        await _connection.CloseAsync(CancellationToken.None);
+        // Only media opened here is closed: a page that has gone would hold every other page's call up.
+        if (wasOpen)
+            await _connection.CloseAsync(CancellationToken.None);
     }
 
     private void Rebind()

@@ -15,7 +15,8 @@ namespace Pelratix.UI.Calls;
 public class CallList : ComponentBase, IDisposable
 {
     private IReadOnlyList<CallLine>? _lines;
-    private int _revision = -1;
+    // The revision read, and when the last calls ended: a call that ends is written without a new revision.
+    private (int, DateTimeOffset?, DateTimeOffset?) _seen = (-1, null, null);
 
     /// <summary>The key of the row whose card is open.</summary>
     [Parameter] public string? Selected { get; set; }
@@ -52,12 +53,17 @@ public class CallList : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
-        if (Session.Archive is not { } archive || _revision == Session.Revision) return;
-        _revision = Session.Revision;
+        var seen = (Session.Revision, Session.Telephone?.Current?.EndedAt, Session.Conference?.Current?.EndedAt);
+        if (Session.Archive is not { } archive || _seen == seen) return;
+        _seen = seen;
         var calls = await archive.CallsAsync(100, CancellationToken.None);
         var names = await Session.NamesAsync(calls.Select(call => call.Peer).Distinct(), CancellationToken.None);
         var now = Session.Clock.GetUtcNow();
-        _lines = [.. calls.Select(call => Of(call, null, now) with { Title = names(call.Peer) })];
+        // A group call is titled by its group, not by whoever called.
+        var groups = new Dictionary<Guid, string>();
+        foreach (var id in calls.Select(call => call.Group).OfType<Guid>().Distinct())
+            groups[id] = (await archive.GroupAsync(id, CancellationToken.None))?.Name ?? string.Empty;
+        _lines = [.. calls.Select(call => Of(call, null, now) with { Title = call.Group is { } group ? groups[group] : names(call.Peer) })];
         StateHasChanged();
     }
 

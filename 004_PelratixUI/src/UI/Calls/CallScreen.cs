@@ -339,7 +339,7 @@ public class CallScreen : ComponentBase, IDisposable
             builder.AddComponentParameter(31, "IsWaiting", IsWaiting);
             builder.AddComponentParameter(32, "IsMuted", Media.IsMuted);
             builder.AddComponentParameter(33, "IsCameraOn", Media.IsCameraOn);
-            builder.AddComponentParameter(34, "HasCamera", Media.HasCamera);
+            builder.AddComponentParameter(34, "HasCamera", Media.HasCamera || Call.AddsVideo);
             builder.AddComponentParameter(35, "IsWeak", Media.IsWeak);
             builder.AddComponentParameter(36, "IsPeerVideoOn", Media.IsPeerVideoOn);
             builder.AddComponentParameter(37, "OnMinimise", OnMinimise);

@@ -262,7 +262,7 @@ public sealed class Conference : IDisposable
         }
 
         var negotiating = signal.Kind is CallSignalKind.Offer or CallSignalKind.Answer or CallSignalKind.Candidate;
-        if (signal.Kind is not (CallSignalKind.Invite or CallSignalKind.Ring)
+        if (signal.Kind is not (CallSignalKind.Invite or CallSignalKind.Ring or CallSignalKind.Join)
             && (!call.Joined.Contains(sender) || (negotiating && call.State != GroupCallState.Joined)))
         {
             // A signal of a member that is not on the conference yet, or a

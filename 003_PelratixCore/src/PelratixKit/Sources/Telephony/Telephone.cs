@@ -137,6 +137,8 @@ public sealed class Telephone : IDisposable
             Set(waiting);
             StartTimer(Call.RingTimeout);
             _raised.Add(() => AsyncEvents.RaiseAsync(Negotiated, offer));
+            foreach ((DeviceAddress _, CallSignal held) in _early.Take(waiting.Id, waiting.Peer))
+                _raised.Add(() => AsyncEvents.RaiseAsync(Negotiated, held));
         }
         finally
         {
@@ -240,6 +242,9 @@ public sealed class Telephone : IDisposable
                 SetWaiting(null, null);
                 await RecordAsync(ended);
             }
+            // Its candidates wait with it, for when it is taken.
+            else if (signal.Kind == CallSignalKind.Candidate)
+                _early.Hold(from, signal);
             return;
         }
 

@@ -43,15 +43,15 @@ public static class CallText
 
     /// <summary>
     /// Whether an ended, offered, incoming call is one to keep in the thread — one that ended as
-    /// promised or declined.
+    /// missed, declined, or never connected.
     /// </summary>
     public static bool IsKept(Call call) =>
-        call.IsOver && call.IsOffered && !call.IsOutgoing && call.Ending is CallEnding.Missed or CallEnding.Declined;
+        call.IsOver && call.IsOffered && !call.IsOutgoing && call.Ending is CallEnding.Missed or CallEnding.Declined or CallEnding.Failed;
 
     /// <summary>
-    /// Whether a declined call can be tried again through the relay — only when it was not relayed
-    /// already.
+    /// Whether a call that never connected can be tried again through the relay — only when it was
+    /// not relayed already.
     /// </summary>
     public static bool CanRetryThroughRelay(Call call, bool wasRelayed) =>
-        call.Ending is CallEnding.Declined && !wasRelayed;
+        call.Ending is CallEnding.Failed && !wasRelayed;
 }
