@@ -6,7 +6,7 @@ WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
 // Run from its build, the program serves the interface's files from where they were built.
 builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
-builder.Services.AddPelratixHost(builder.Configuration["Data"] ?? "data");
+builder.Services.AddPelratixHost(builder.Configuration["Data"] ?? "data", builder.Configuration.GetValue<bool>("Checks"));
 
 WebApplication app = builder.Build();
 app.UseAntiforgery();

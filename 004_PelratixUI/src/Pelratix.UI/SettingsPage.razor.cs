@@ -358,6 +358,7 @@ public class SettingsPage : ComponentBase, IDisposable
                         rows.AddContent(3, GuestRow);
                         rows.AddContent(4, TemporaryRow);
                         rows.AddContent(5, EraseAfterRow);
+                        rows.AddContent(6, LockNowRow);
                     }));
                     content.CloseComponent();
                 }
@@ -455,6 +456,7 @@ public class SettingsPage : ComponentBase, IDisposable
                         rows.AddContent(3, GuestRow);
                         rows.AddContent(4, TemporaryRow);
                         rows.AddContent(5, EraseAfterRow);
+                        rows.AddContent(6, LockNowRow);
                     }));
                     content.CloseComponent();
                     content.AddContent(34, DangerGroup);
@@ -750,6 +752,16 @@ public class SettingsPage : ComponentBase, IDisposable
             trailing.AddComponentParameter(5, "Label", Messages.Protection.AutoLock);
             trailing.CloseComponent();
         }));
+        builder.CloseComponent();
+    };
+
+    private RenderFragment LockNowRow => builder =>
+    {
+        builder.OpenComponent<SettingRow>(0);
+        builder.AddComponentParameter(1, "Shape",
+            "<rect width=\"18\" height=\"11\" x=\"3\" y=\"11\" rx=\"2\" ry=\"2\" /> <path d=\"M7 11V7a5 5 0 0 1 10 0v4\" />");
+        builder.AddComponentParameter(2, "Title", Messages.Settings.LockNow);
+        builder.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Session.LockNowAsync));
         builder.CloseComponent();
     };
 

@@ -103,7 +103,11 @@ public class Shell : LayoutComponentBase, IDisposable
 
     /// <summary>Called by the platform when the person unfocuses the window or puts the application away.</summary>
     [JSInvokable]
-    public Task LockNow() => Session.LockNowAsync();
+    public Task Leave() => Session.LeaveAsync();
+
+    /// <summary>Called by the platform when the application is in view again, or opens in a new page.</summary>
+    [JSInvokable]
+    public Task Return() => Session.ReturnAsync();
 
     protected override void OnInitialized()
     {

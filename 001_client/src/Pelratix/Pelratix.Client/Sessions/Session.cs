@@ -311,6 +311,7 @@ public sealed partial class Session : IAsyncDisposable
             await EraseAsync(passcode: null, CancellationToken.None);
             return;
         }
+        await LockIfDueAsync();
         Correspondence? correspondence = Correspondence;
         if (correspondence is null) return;
         await correspondence.RotatePrekeyAsync(CancellationToken.None);
@@ -481,6 +482,15 @@ public sealed partial class Session : IAsyncDisposable
     public bool IsInSight => !IsAway || _host.IsWindowed;
 
     public TimeSpan LockAfter { get => _lock.LockAfter; set => _lock.LockAfter = value; }
+
+    /// <summary>The app went out of view: it locks once <see cref="LockAfter"/> has passed, at once when that is none.</summary>
+    public async Task LeaveAsync()
+    {
+        if (IsAway) return;
+        (_leftAt, _leftAtStamp, IsAway) = (_clock.GetUtcNow(), _clock.GetTimestamp(), true);
+        Left?.Invoke();
+        await LockIfDueAsync();
+    }
 
     public async Task ReturnAsync()
     {
