@@ -44,7 +44,7 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
 
         var page = _context.Render<ChatPage>(parameters => parameters.Add(p => p.Symbols, b.Symbols));
         page.WaitForAssertion(() => Assert.Contains("hello from bob", page.Find("[data-feed]").TextContent));
-        page.Find("[data-composer] textarea").Input("hello back");
+        page.WaitForElement("[data-composer] textarea").Input("hello back");
         page.Find($"[data-composer] button[title='{Messages.Dialogue.Send}']").Click();
 
         await RelayFixture.UntilAsync(async () => (await session.Archive!.MessagesAsync(b, 10, None))

@@ -79,6 +79,7 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
         byte[] clip = [0x1A, 0x45, 0xDF, 0xA3, 9, 8, 7];
         _context.JSInterop.SetupVoid("pelratix.voice.start", _ => true).SetException(new JSException("NotAllowedError"));
         var page = _context.Render<ChatPage>(parameters => parameters.Add(p => p.Symbols, _b.Symbols));
+        page.WaitForElement("[data-composer]");
         var recorder = page.FindComponent<VoiceRecorder>();
         await recorder.InvokeAsync(recorder.Instance.PressAsync);
         page.WaitForAssertion(() => Assert.True(page.FindComponent<NoMicSheet>().Instance.IsOpen));
@@ -131,7 +132,9 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
 
         await Choose(Messages.Contact.Block, Messages.Contact.Block);
         await RelayFixture.UntilAsync(async () => (await Contact())?.BlockedAt is not null, "blocked");
-        await Say("while blocked");
+        var hidden = await Say("while blocked");
+        await RelayFixture.UntilAsync(async () => (await _bob.Session.Archive!.MessageAsync(hidden!.Id, None))?.Delivery == Delivery.Delivered,
+            "the note while blocked taken");
         await Choose(Messages.Contact.Unblock);
         await RelayFixture.UntilAsync(async () => (await Contact())?.BlockedAt is null, "unblocked");
         await Say("after");
@@ -144,7 +147,7 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await RelayFixture.UntilAsync(async () => await Contact() is null, "deleted");
     }
 
-    private Task Say(string text) =>
+    private Task<Message?> Say(string text) =>
         _bob.Session.Correspondence!.SendAsync(_a, new Note(text) { WrittenAt = _bob.Clock.GetUtcNow() }, None);
 
     private async Task<Dialogue> Dialogue() => (await _session.Archive!.DialoguesAsync(None)).Single(dialogue => dialogue.Contact.Address == _b);
