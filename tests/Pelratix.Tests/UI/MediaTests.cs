@@ -56,6 +56,7 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
         byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3], text = "plain file body"u8.ToArray();
         _context.JSInterop.Setup<IJSStreamReference>("pelratix.photo.reencode", _ => true).SetResult(new Handed(jpeg));
         var page = _context.Render<ChatPage>(parameters => parameters.Add(p => p.Symbols, _b.Symbols));
+        page.WaitForElement("[data-composer]");
         var pickers = page.FindComponent<AttachMenu>().FindComponents<InputFile>();
 
         pickers[2].UploadFiles(InputFileContent.CreateFromBinary(new byte[16 * 1024 * 1024 + 1], "big.bin"));
