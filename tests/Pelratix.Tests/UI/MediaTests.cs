@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
@@ -48,6 +49,17 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await _bob.DisposeAsync();
         await _context.DisposeAsync();
         Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task A_voice_note_left_from_a_call_records_as_its_chat_opens()
+    {
+        _context.JSInterop.SetupVoid("pelratix.voice.start", _ => true).SetVoidResult();
+        var navigation = _context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo(navigation.Uri + "?voice=1");
+        var page = _context.Render<ChatPage>(parameters => parameters.Add(p => p.Symbols, _b.Symbols));
+        page.WaitForElement("[data-composer]");
+        page.WaitForAssertion(() => Assert.Equal(RecordingStage.Locked, _context.Services.GetRequiredService<Recording>().Stage));
     }
 
     [Fact]
