@@ -93,10 +93,7 @@ public class ContactsGroupsTests(RelayFixture relay) : IClassFixture<RelayFixtur
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddPelratixHost(folder);
         Session a = context.Services.GetRequiredService<Session>();
-        await a.StartAsync(None);
-        await a.BeginAsync(false);
-        a.UseRelay(relay.Endpoint);
-        await a.FinishAsync(HostedSession.Passcode, None);
+        await HostedSession.OpenAsync(a, relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
         await using var carol = await HostedSession.CreateAsync(relay.Endpoint);
         Address b = bob.Session.Address!.Value, c = carol.Session.Address!.Value;

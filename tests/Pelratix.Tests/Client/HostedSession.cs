@@ -55,13 +55,20 @@ internal sealed class HostedSession : IAsyncDisposable
     /// <summary>A new account on the relay, opened and signed in; a burner has no passcode.</summary>
     public static async Task<HostedSession> CreateAsync(RelayEndpoint relay, bool isBurner = false)
     {
-        var hosted = await StartAsync();
-        await hosted.Session.BeginAsync(isBurner);
-        hosted.Session.UseRelay(relay);
-        await hosted.Session.FinishAsync(isBurner ? null : Passcode, CancellationToken.None);
+        var hosted = new HostedSession();
+        await OpenAsync(hosted.Session, relay, isBurner);
         Assert.Equal(Stage.Open, hosted.Session.Stage);
         await RelayFixture.UntilAsync(() => hosted.Session.Link.IsConnected, "signed in to the relay");
         return hosted;
+    }
+
+    /// <summary>A new account on the relay, on a session however it is wired: started, begun and finished; a burner has no passcode.</summary>
+    public static async Task OpenAsync(Session session, RelayEndpoint relay, bool isBurner = false)
+    {
+        await session.StartAsync(CancellationToken.None);
+        await session.BeginAsync(isBurner);
+        session.UseRelay(relay);
+        await session.FinishAsync(isBurner ? null : Passcode, CancellationToken.None);
     }
 
     public async ValueTask DisposeAsync()

@@ -26,10 +26,7 @@ public class ChatListTests(RelayFixture relay) : IClassFixture<RelayFixture>
                 context.JSInterop.Mode = JSRuntimeMode.Loose;
                 context.Services.AddPelratixHost(folder);
                 var session = context.Services.GetRequiredService<Session>();
-                await session.StartAsync(None);
-                await session.BeginAsync(false);
-                session.UseRelay(relay.Endpoint);
-                await session.FinishAsync(HostedSession.Passcode, None);
+                await HostedSession.OpenAsync(session, relay.Endpoint);
                 await RelayFixture.UntilAsync(() => session.Link.IsConnected, "signed in to the relay");
                 Address b = peer.Session.Address!.Value;
                 await RelayFixture.UntilAsync(() => relay.HasPrekey(b), "the peer's prekey published");

@@ -30,10 +30,7 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
         _context.JSInterop.Mode = JSRuntimeMode.Loose;
         _context.Services.AddPelratixHost(_folder);
         var session = _context.Services.GetRequiredService<Session>();
-        await session.StartAsync(None);
-        await session.BeginAsync(false);
-        session.UseRelay(relay.Endpoint);
-        await session.FinishAsync(HostedSession.Passcode, None);
+        await HostedSession.OpenAsync(session, relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
         var (a, b) = (session.Address!.Value, bob.Session.Address!.Value);
         await RelayFixture.UntilAsync(() => session.Link.IsConnected && relay.HasPrekey(a) && relay.HasPrekey(b), "both signed in");

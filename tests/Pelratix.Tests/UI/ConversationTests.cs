@@ -35,10 +35,7 @@ public sealed class ConversationTests(RelayFixture relay) : IClassFixture<RelayF
         _context.JSInterop.Mode = JSRuntimeMode.Loose;
         _context.Services.AddPelratixHost(_folder);
         _me = _context.Services.GetRequiredService<Session>();
-        await _me.StartAsync(None);
-        await _me.BeginAsync(false);
-        _me.UseRelay(relay.Endpoint);
-        await _me.FinishAsync(HostedSession.Passcode, None);
+        await HostedSession.OpenAsync(_me, relay.Endpoint);
     }
 
     public async Task DisposeAsync()

@@ -33,10 +33,7 @@ public sealed class MediaTests(RelayFixture relay) : IClassFixture<RelayFixture>
         _context.JSInterop.Mode = JSRuntimeMode.Loose;
         _context.Services.AddPelratixHost(_folder);
         _session = _context.Services.GetRequiredService<Session>();
-        await _session.StartAsync(None);
-        await _session.BeginAsync(false);
-        _session.UseRelay(relay.Endpoint);
-        await _session.FinishAsync(HostedSession.Passcode, None);
+        await HostedSession.OpenAsync(_session, relay.Endpoint);
         _bob = await HostedSession.CreateAsync(relay.Endpoint);
         (_a, _b) = (_session.Address!.Value, _bob.Session.Address!.Value);
         await RelayFixture.UntilAsync(() => _session.Link.IsConnected && relay.HasPrekey(_a) && relay.HasPrekey(_b), "both signed in");

@@ -231,11 +231,10 @@ public sealed class SettingsTests(RelayFixture relay) : IClassFixture<RelayFixtu
         host?.Invoke(context.Services);
         context.Services.AddPelratixHost(_folder);
         var session = context.Services.GetRequiredService<Session>();
-        await session.StartAsync(None);
-        if (relayed is null) return context;
-        await session.BeginAsync(isBurner);
-        session.UseRelay(relayed);
-        await session.FinishAsync(isBurner ? null : HostedSession.Passcode, None);
+        if (relayed is null)
+            await session.StartAsync(None);
+        else
+            await HostedSession.OpenAsync(session, relayed, isBurner);
         return context;
     }
 
