@@ -71,10 +71,15 @@ public class CallList : ComponentBase, IDisposable
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "flex min-h-0 flex-1 flex-col");
-        builder.OpenElement(2, "h1");
-        builder.AddAttribute(3, "class", "m-0 truncate px-4 pt-3 pb-2 text-[22px]/7 font-semibold text-label");
-        builder.AddContent(4, Messages.Calls.Title);
-        builder.CloseElement();
+        builder.OpenComponent<Design.TopBar>(2);
+        builder.AddComponentParameter(3, nameof(Design.TopBar.ChildContent), (RenderFragment)(bar =>
+        {
+            bar.OpenElement(0, "h1");
+            bar.AddAttribute(1, "class", "m-0 truncate px-4 pt-3 pb-2 text-[22px]/7 font-semibold text-label");
+            bar.AddContent(2, Messages.Calls.Title);
+            bar.CloseElement();
+        }));
+        builder.CloseComponent();
         builder.OpenComponent<PlaceSwitch>(5);
         builder.AddComponentParameter(6, nameof(PlaceSwitch.IsCalls), true);
         builder.CloseComponent();

@@ -55,6 +55,8 @@ public partial class ChatPage : ComponentBase, IAsyncDisposable
 	private object? _unblocked;
 	private ReportOutcome? _reportOutcome;
 	private bool _isDisposed;
+	/// <summary>The routed conversation is gone, and the page is leaving for the list.</summary>
+	private bool _isGone;
 	private bool _isOpened;
 	private RecordingStage _recordingStage;
 	private (string, Guid?)? _conversation;
@@ -292,6 +294,7 @@ public partial class ChatPage : ComponentBase, IAsyncDisposable
 			CancellationToken.None))
 		{
 			case Opening.Missing:
+				_isGone = true;
 				Navigation.NavigateTo("/chats", forceLoad: false, replace: true);
 				return false;
 			case Opening.Overtaken:
@@ -312,10 +315,19 @@ public partial class ChatPage : ComponentBase, IAsyncDisposable
 		if (firstRender)
 		{
 			_owner = DotNetObjectReference.Create(this);
-			_module = await Script.InvokeAsync<IJSObjectReference>("import", "./_content/Pelratix.UI/Chat/ChatPage.razor.js");
-			_follower = await _module.InvokeAsync<IJSObjectReference>("follow", _feed, _page, _owner);
-			_pressModule = await Script.InvokeAsync<IJSObjectReference>("import", "./_content/Pelratix.UI/modules/presses.js");
-			_presses = await _pressModule.InvokeAsync<IJSObjectReference>("watch", _feed, _owner, "message", "OpenMenuAsync");
+			try
+			{
+				_module = await Script.InvokeAsync<IJSObjectReference>("import", "./_content/Pelratix.UI/Chat/ChatPage.razor.js");
+				_follower = await _module.InvokeAsync<IJSObjectReference>("follow", _feed, _page, _owner);
+				_pressModule = await Script.InvokeAsync<IJSObjectReference>("import", "./_content/Pelratix.UI/modules/presses.js");
+				_presses = await _pressModule.InvokeAsync<IJSObjectReference>("watch", _feed, _owner, "message", "OpenMenuAsync");
+			}
+			catch (JSException) when (_isGone)
+			{
+				// The page has left for the list before its elements reached the script.
+				await ReleaseAsync();
+				return;
+			}
 			if (_isDisposed)
 				await ReleaseAsync();
 		}

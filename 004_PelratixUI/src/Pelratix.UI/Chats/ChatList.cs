@@ -77,23 +77,28 @@ public class ChatList : ComponentBase, IAsyncDisposable
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "flex min-h-0 flex-1 flex-col");
 
-        builder.OpenElement(2, "header");
-        builder.AddAttribute(3, "class", "flex items-center gap-2 px-4 pt-3 pb-2");
-        builder.OpenElement(4, "h1");
-        builder.AddAttribute(5, "class", "m-0 min-w-0 flex-1 truncate text-[22px]/7 font-semibold text-label");
-        builder.AddContent(6, Messages.Chats.Title);
-        builder.CloseElement();
-        builder.OpenComponent<RoundButton>(7);
-        builder.AddComponentParameter(8, nameof(RoundButton.Shape), Glyphs.Markup[Glyph.Edit]);
-        builder.AddComponentParameter(9, nameof(RoundButton.Label), Messages.Chats.NewTitle);
-        builder.AddComponentParameter(10, nameof(RoundButton.OnClick), EventCallback.Factory.Create<MouseEventArgs>(this, () => Go("/new")));
+        builder.OpenComponent<TopBar>(2);
+        builder.AddComponentParameter(3, nameof(TopBar.ChildContent), (RenderFragment)(bar =>
+        {
+            bar.OpenElement(0, "div");
+            bar.AddAttribute(1, "class", "flex items-center gap-2 px-4 pt-3 pb-2");
+            bar.OpenElement(2, "h1");
+            bar.AddAttribute(3, "class", "m-0 min-w-0 flex-1 truncate text-[22px]/7 font-semibold text-label");
+            bar.AddContent(4, Messages.Chats.Title);
+            bar.CloseElement();
+            bar.OpenComponent<RoundButton>(5);
+            bar.AddComponentParameter(6, nameof(RoundButton.Shape), Glyphs.Markup[Glyph.Edit]);
+            bar.AddComponentParameter(7, nameof(RoundButton.Label), Messages.Chats.NewTitle);
+            bar.AddComponentParameter(8, nameof(RoundButton.OnClick), EventCallback.Factory.Create<MouseEventArgs>(this, () => Go("/new")));
+            bar.CloseComponent();
+            bar.OpenComponent<RoundButton>(9);
+            bar.AddComponentParameter(10, nameof(RoundButton.Shape), Glyphs.Markup[Glyph.Settings]);
+            bar.AddComponentParameter(11, nameof(RoundButton.Label), Messages.Settings.Title);
+            bar.AddComponentParameter(12, nameof(RoundButton.OnClick), EventCallback.Factory.Create<MouseEventArgs>(this, () => Go("/settings")));
+            bar.CloseComponent();
+            bar.CloseElement();
+        }));
         builder.CloseComponent();
-        builder.OpenComponent<RoundButton>(11);
-        builder.AddComponentParameter(12, nameof(RoundButton.Shape), Glyphs.Markup[Glyph.Settings]);
-        builder.AddComponentParameter(13, nameof(RoundButton.Label), Messages.Settings.Title);
-        builder.AddComponentParameter(14, nameof(RoundButton.OnClick), EventCallback.Factory.Create<MouseEventArgs>(this, () => Go("/settings")));
-        builder.CloseComponent();
-        builder.CloseElement();
 
         builder.OpenComponent<PlaceSwitch>(15);
         builder.CloseComponent();

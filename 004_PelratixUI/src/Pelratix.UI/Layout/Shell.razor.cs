@@ -90,6 +90,9 @@ public class Shell : LayoutComponentBase, IDisposable
     /// <summary>Whether the share arrived while the person was still unlocking, so it is offered once there is something to put it in.</summary>
     private bool _isShelfDue = true;
 
+    /// <summary>Whether the session was open when last heard from, so that an erase sends the page back to the start.</summary>
+    private bool _wasOpen;
+
     public void Dispose()
     {
         Session.Changed -= OnChanged;
@@ -112,6 +115,7 @@ public class Shell : LayoutComponentBase, IDisposable
     protected override void OnInitialized()
     {
         FollowPlace();
+        _wasOpen = IsOpen;
         Session.Changed += OnChanged;
         Presentation.Changed += OnChanged;
         CallMedia.Changed += OnChanged;
@@ -220,6 +224,9 @@ public class Shell : LayoutComponentBase, IDisposable
         else if (Session.Stage is Stage.Welcome && Session.WasUnlinked
             && !at.StartsWith("unlinked", StringComparison.Ordinal) && !at.StartsWith("link", StringComparison.Ordinal))
             Navigation.NavigateTo("/unlinked", forceLoad: false, replace: true);
+        else if (Session.Stage is Stage.Welcome && _wasOpen)
+            Navigation.NavigateTo("/", forceLoad: false, replace: true);
+        _wasOpen = IsOpen;
 
         StateHasChanged();
     });
