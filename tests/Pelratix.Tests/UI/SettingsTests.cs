@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Time.Testing;
 using Microsoft.JSInterop;
 using Pelratix.App;
 using Pelratix.Client.Relay;
@@ -66,6 +68,21 @@ public sealed class SettingsTests(RelayFixture relay) : IClassFixture<RelayFixtu
 
         warning.WaitForAssertion(() => Assert.Equal(Stage.Welcome, session.Stage), Patience);
         Assert.EndsWith("/welcome", context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task A_burner_counts_down_on_the_phone_list_and_its_end_sends_the_page_to_the_start()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        await using var context = await OpenAsync(relay.Endpoint, isBurner: true, host: services => services.AddSingleton<TimeProvider>(clock));
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("/chats");
+        var app = context.Render<Pelratix.UI.Routes>();
+        app.WaitForAssertion(() => Assert.Contains(Messages.Format(Messages.Settings.BurnerBanner, BurnerTime.Of(Session.BurnerLifetime)), app.Find(".phone\\:flex[data-line]").TextContent), Patience);
+
+        // The session's sweep finds the burner's time over and erases it.
+        clock.Advance(Session.BurnerLifetime + TimeSpan.FromMinutes(1));
+        app.WaitForAssertion(() => Assert.EndsWith("/welcome", navigation.Uri), Patience);
     }
 
     [Fact]
