@@ -19,7 +19,14 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
     private readonly BunitContext _context = new();
     private readonly string _folder = Directory.CreateTempSubdirectory("pelratix-ui-").FullName;
 
-    public Task InitializeAsync() => Task.CompletedTask;
+    private Session Session => _context.Services.GetRequiredService<Session>();
+
+    public async Task InitializeAsync()
+    {
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        _context.Services.AddPelratixHost(_folder);
+        await HostedSession.OpenAsync(Session, relay.Endpoint);
+    }
 
     public async Task DisposeAsync()
     {
@@ -30,10 +37,7 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
     [Fact]
     public async Task It_shows_the_conversation_and_sends_a_typed_text()
     {
-        _context.JSInterop.Mode = JSRuntimeMode.Loose;
-        _context.Services.AddPelratixHost(_folder);
-        var session = _context.Services.GetRequiredService<Session>();
-        await HostedSession.OpenAsync(session, relay.Endpoint);
+        var session = Session;
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
         var (a, b) = (session.Address!.Value, bob.Session.Address!.Value);
         await RelayFixture.UntilAsync(() => session.Link.IsConnected && relay.HasPrekey(a) && relay.HasPrekey(b), "both signed in");
@@ -55,9 +59,6 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
     [Fact]
     public async Task A_chat_that_is_gone_leaves_for_the_list_even_when_its_script_finds_no_page()
     {
-        _context.JSInterop.Mode = JSRuntimeMode.Loose;
-        _context.Services.AddPelratixHost(_folder);
-        await HostedSession.OpenAsync(_context.Services.GetRequiredService<Session>(), relay.Endpoint);
         using var stranger = await Identity.CreateAsync();
         // The script answers only once the page has gone, as a browser does when the page's elements went with it.
         var follow = new LateAnswer("follow");
@@ -76,10 +77,7 @@ public sealed class ChatPageTests(RelayFixture relay) : IClassFixture<RelayFixtu
     [Fact]
     public async Task A_group_one_has_left_shows_that_in_place_of_the_composer()
     {
-        _context.JSInterop.Mode = JSRuntimeMode.Loose;
-        _context.Services.AddPelratixHost(_folder);
-        var session = _context.Services.GetRequiredService<Session>();
-        await HostedSession.OpenAsync(session, relay.Endpoint);
+        var session = Session;
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
         await RelayFixture.UntilAsync(() => session.Link.IsConnected && relay.HasPrekey(bob.Session.Address!.Value), "both signed in");
         var groups = session.Correspondence!.Groups;
