@@ -71,7 +71,7 @@ public sealed class SettingsTests(RelayFixture relay) : IClassFixture<RelayFixtu
     }
 
     [Fact]
-    public async Task A_burner_counts_down_on_the_phone_list_and_its_end_sends_the_page_to_the_start()
+    public async Task A_burner_counts_down_on_the_phone_list_and_its_end_closes_its_warning_and_sends_the_page_to_the_start()
     {
         var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
         await using var context = await OpenAsync(relay.Endpoint, isBurner: true, host: services => services.AddSingleton<TimeProvider>(clock));
@@ -80,9 +80,13 @@ public sealed class SettingsTests(RelayFixture relay) : IClassFixture<RelayFixtu
         var app = context.Render<Pelratix.UI.Routes>();
         app.WaitForAssertion(() => Assert.Contains(Messages.Format(Messages.Settings.BurnerBanner, BurnerTime.Of(Session.BurnerLifetime)), app.Find(".phone\\:flex[data-line]").TextContent), Patience);
 
-        // The session's sweep finds the burner's time over and erases it.
-        clock.Advance(Session.BurnerLifetime + TimeSpan.FromMinutes(1));
+        // Under ten minutes left, the warning opens; left open, it closes when the sweep erases the burner.
+        bool IsWarningOpen() => app.FindComponents<Pelratix.UI.Glass.Dialog>().Any(dialog => dialog.Instance.Title == Messages.Settings.BurnerSoon && dialog.Instance.IsOpen);
+        clock.Advance(Session.BurnerLifetime - TimeSpan.FromMinutes(8));
+        app.WaitForAssertion(() => Assert.True(IsWarningOpen()), Patience);
+        clock.Advance(TimeSpan.FromMinutes(9));
         app.WaitForAssertion(() => Assert.EndsWith("/welcome", navigation.Uri), Patience);
+        app.WaitForAssertion(() => Assert.False(IsWarningOpen()), Patience);
     }
 
     [Fact]

@@ -53,9 +53,11 @@ public sealed class BurnerCountdown : System.IDisposable
     {
         if (this._session.BurnerExpiresAt is null)
         {
+            var wasRunning = this._ticker is not null;
             this._ticker?.Dispose();
             this._ticker = null;
             this.IsAcknowledged = false;
+            if (wasRunning) this.Changed?.Invoke();
             return;
         }
 
