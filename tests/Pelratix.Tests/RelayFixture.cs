@@ -33,6 +33,15 @@ public sealed class RelayFixture : IAsyncLifetime
     public bool HasPrekey(Address address) =>
         _app.Services.GetRequiredService<RelayState>().Accounts.TryGetValue(address, out var account) && account.Prekey is not null;
 
+    /// <summary>Two new accounts each take the other as a contact.</summary>
+    internal async Task AcquaintAsync(Client.HostedSession one, Client.HostedSession other)
+    {
+        Address a = one.Session.Address!.Value, b = other.Session.Address!.Value;
+        await UntilAsync(() => HasPrekey(a) && HasPrekey(b), "both prekeys published");
+        await one.Session.Correspondence!.AddAsync(b, CancellationToken.None);
+        await other.Session.Correspondence!.AddAsync(a, CancellationToken.None);
+    }
+
     /// <summary>Waits until the condition holds, or fails the test after ten seconds.</summary>
     public static async Task UntilAsync(Func<Task<bool>> condition, string what)
     {

@@ -23,7 +23,7 @@ public class CallTests(RelayFixture relay) : IClassFixture<RelayFixture>
     {
         await using var alice = await HostedSession.CreateAsync(relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
-        await AcquaintAsync(bob, alice);
+        await relay.AcquaintAsync(bob, alice);
         Session a = alice.Session, b = bob.Session;
         // A page that has gone still listens, and its engine never answers again: it must hold nothing up.
         await using var gone = MediaOf(b, new FakeCall("gone") { IsGone = true });
@@ -61,7 +61,7 @@ public class CallTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await using var carol = await HostedSession.CreateAsync(relay.Endpoint);
         await using var dave = await HostedSession.CreateAsync(relay.Endpoint);
         foreach (var other in new[] { alice, carol, dave })
-            await AcquaintAsync(bob, other);
+            await relay.AcquaintAsync(bob, other);
         Session a = alice.Session, b = bob.Session, c = carol.Session, d = dave.Session;
         Address callee = b.Address!.Value;
         FakeCall bobEngine = new("bob"), carolEngine = new("carol");
@@ -104,7 +104,7 @@ public class CallTests(RelayFixture relay) : IClassFixture<RelayFixture>
     {
         await using var alice = await HostedSession.CreateAsync(relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
-        await AcquaintAsync(bob, alice);
+        await relay.AcquaintAsync(bob, alice);
         Session b = bob.Session;
         ManualClock clock = new();
         using Telephone phone = new(alice.Session.Correspondence!, alice.Session.Archive!, clock);
@@ -162,15 +162,6 @@ public class CallTests(RelayFixture relay) : IClassFixture<RelayFixture>
         new(engine, session, ScreenOf(), new NoCallAudio(), NullLogger<CallMedia>.Instance);
 
     private static SystemCallScreen ScreenOf() => new(new NoSystemCalls(), TimeProvider.System);
-
-    /// <summary>Two new accounts each take the other as a contact.</summary>
-    private async Task AcquaintAsync(HostedSession one, HostedSession other)
-    {
-        Address a = one.Session.Address!.Value, b = other.Session.Address!.Value;
-        await RelayFixture.UntilAsync(() => relay.HasPrekey(a) && relay.HasPrekey(b), "both prekeys published");
-        await one.Session.Correspondence!.AddAsync(b, None);
-        await other.Session.Correspondence!.AddAsync(a, None);
-    }
 
     /// <summary>Runs an engine's report a moment later, as the browser does.</summary>
     private static void Later(Func<Task> report) => _ = Task.Run(async () =>

@@ -19,7 +19,7 @@ public class ContactsGroupsTests(RelayFixture relay) : IClassFixture<RelayFixtur
     {
         await using var alice = await HostedSession.CreateAsync(relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
-        await AcquaintAsync(alice, bob);
+        await relay.AcquaintAsync(alice, bob);
         Session a = alice.Session;
         Address b = bob.Session.Address!.Value;
 
@@ -44,7 +44,7 @@ public class ContactsGroupsTests(RelayFixture relay) : IClassFixture<RelayFixtur
     {
         await using var alice = await HostedSession.CreateAsync(relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
-        await AcquaintAsync(alice, bob);
+        await relay.AcquaintAsync(alice, bob);
         Session a = alice.Session, b = bob.Session;
         Contact bobAtAlice = (await a.Archive!.ContactAsync(b.Address!.Value, None))!;
         Contact aliceAtBob = (await b.Archive!.ContactAsync(a.Address!.Value, None))!;
@@ -62,7 +62,7 @@ public class ContactsGroupsTests(RelayFixture relay) : IClassFixture<RelayFixtur
     {
         await using var alice = await HostedSession.CreateAsync(relay.Endpoint);
         await using var bob = await HostedSession.CreateAsync(relay.Endpoint);
-        await AcquaintAsync(alice, bob);
+        await relay.AcquaintAsync(alice, bob);
         Session a = alice.Session;
         Address aa = a.Address!.Value, b = bob.Session.Address!.Value;
 
@@ -127,15 +127,6 @@ public class ContactsGroupsTests(RelayFixture relay) : IClassFixture<RelayFixtur
         await RelayFixture.UntilAsync(async () => !(await a.Archive.GroupAsync(trio.Id, None))!.Has(c), "alice sees carol gone");
         Assert.True(await carol.Session.ForgetAsync(trio.Id, None));
         Assert.Null(await carol.Session.Archive!.GroupAsync(trio.Id, None));
-    }
-
-    /// <summary>Two new accounts each take the other as a contact.</summary>
-    private async Task AcquaintAsync(HostedSession alice, HostedSession bob)
-    {
-        Address a = alice.Session.Address!.Value, b = bob.Session.Address!.Value;
-        await RelayFixture.UntilAsync(() => relay.HasPrekey(a) && relay.HasPrekey(b), "both prekeys published");
-        await alice.Session.Correspondence!.AddAsync(b, None);
-        await bob.Session.Correspondence!.AddAsync(a, None);
     }
 
     /// <summary>Removes the host's data folder once the context that holds it is gone.</summary>
