@@ -151,7 +151,7 @@ public sealed class CallSounds : IDisposable
     /// <summary>
     /// Plays what the two calls call for: the ringtone or the ringback, swapped or
     /// hushed as they change, the system's notice while the app is away and the
-    /// ringtone rings, and the two-note chord and the falling tone at the moments a
+    /// ringtone is called for, and the two-note chord and the falling tone at the moments a
     /// call connects and a call ends.
     /// </summary>
     private void Follow()
@@ -164,7 +164,7 @@ public sealed class CallSounds : IDisposable
 
         Ring(RingOf(call, meeting, isInFront, _callMedia.IsAccepting || _groupMedia.IsAccepting));
 
-        Notice(_session.IsAway && _ringing == Sound.Ringtone);
+        Notice(_session.IsAway && RingOf(call, meeting, true, _callMedia.IsAccepting || _groupMedia.IsAccepting) == Sound.Ringtone);
 
         _call = Chime(_call, Heard.Of(call), isInFront);
         _meeting = Chime(_meeting, Heard.Of(meeting), isInFront);
