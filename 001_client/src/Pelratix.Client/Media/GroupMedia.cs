@@ -321,6 +321,8 @@ public sealed class GroupMedia : IAsyncDisposable
         // Only media opened here is closed: a page that has gone would hold every other page's call up.
         if (wasOpen)
             await _connection.CloseAsync(CancellationToken.None);
+
+        Changed?.Invoke();
     }
 
     /// <summary>
