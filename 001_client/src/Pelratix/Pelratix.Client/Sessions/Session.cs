@@ -1027,7 +1027,7 @@ public sealed partial class Session : IAsyncDisposable
     /// <summary>Whether the passcode opens the open profile: the guest's own while the guest profile
     /// is open, the owner's otherwise. Burners accept anything.</summary>
     public Task<bool> ConfirmsAsync(string passcode, CancellationToken cancellationToken) =>
-        IsBurner ? Task.FromResult(true)
+        _persona == Persona.Burner ? Task.FromResult(true)
                  : Vault.AcceptsAsync(IsGuest ? _paths.GuestVault : _paths.Vault, passcode, _deviceSecret,
                                       cancellationToken);
 
