@@ -239,6 +239,7 @@ public sealed partial class RelayLink : IRelay, IAsyncDisposable
 
     private async Task KeepConnectedAsync(RelayEndpoint endpoint, Self identity, CancellationToken cancellationToken)
     {
+        await DropAsync();
         var wasConnected = false;
         RelayFailure? toldFailure = null;
         RelayStatus? toldStatus = null;
