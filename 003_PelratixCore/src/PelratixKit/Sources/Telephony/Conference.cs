@@ -244,7 +244,7 @@ public sealed class Conference : IDisposable
                     StartedAt = _clock.GetUtcNow(),
                 });
                 StartRinging();
-                return Task.CompletedTask;
+                return ReplayGroupAsync(signal.CallId, group);
             }
         }
         if (Current is not { } call || call.IsOver || call.Id != signal.CallId)
@@ -308,6 +308,19 @@ public sealed class Conference : IDisposable
                 return LeftAsync(call, sender);
             default:
                 return Task.CompletedTask;
+        }
+    }
+
+    private async Task ReplayGroupAsync(Guid call, Guid group)
+    {
+        var archived = await _archive.GroupAsync(group, CancellationToken.None);
+        if (archived is null)
+        {
+            return;
+        }
+        foreach (var member in archived.Others(Self))
+        {
+            await ReplayAsync(call, member);
         }
     }
 
