@@ -108,7 +108,7 @@ public readonly record struct PictureSize(int Width, int Height) {
 		var Tiff = segment[6..];
 		var IsLittle = Tiff.StartsWith("II"u8);
 		var Offset = Read32(Tiff[4..], IsLittle);
-		if (Offset + 2 > Tiff.Length)
+		if ((ulong)Offset + 2 > (ulong)Tiff.Length)
 			return false;
 
 		var Count = Read16(Tiff[(int)Offset..], IsLittle);
