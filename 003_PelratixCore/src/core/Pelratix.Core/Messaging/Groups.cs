@@ -128,8 +128,11 @@ public sealed class Groups : IDisposable
 
         // One copy goes to one's own other devices, and the message is marked with how its copies went.
         await _correspondence.CopyAsync(null, letter, share?.Next(), cancellationToken);
-        await _archive.ReachAsync(message.Id, 0, delivery, cancellationToken);
-        message = message with { Delivery = delivery };
+        Message? counted = await RecountAsync(message.Id, cancellationToken);
+        if (counted is { Delivery: Delivery.Delivered }) return counted;
+        int reached = counted?.Reached ?? 0;
+        await _archive.ReachAsync(message.Id, reached, delivery, cancellationToken);
+        message = message with { Reached = reached, Delivery = delivery };
 
         await _correspondence.RaiseChangedAsync(message);
 
@@ -223,18 +226,22 @@ public sealed class Groups : IDisposable
     /// <param name="cancellationToken">Cancelling stops the work.</param>
     public async Task LeaveAsync(Guid id, CancellationToken cancellationToken)
     {
-        Group? group = await _archive.GroupAsync(id, cancellationToken);
-        if (group is null || !group.Has(Self)) return;
+        Group? before = await ChangingAsync<Group?>(async () =>
+        {
+            Group? group = await _archive.GroupAsync(id, cancellationToken);
+            if (group is null || !group.Has(Self)) return (null, null);
 
-        Group left = Without(group, Self);
-        await _archive.SaveGroupAsync(left, cancellationToken);
+            Group left = Without(group, Self);
+            await _archive.SaveGroupAsync(left, cancellationToken);
 
-        GroupNotice notice = new(GroupChange.Left, Self.Symbols) { WrittenAt = _clock.GetUtcNow() };
-        await NoteAsync(id, notice, cancellationToken);
+            GroupNotice notice = new(GroupChange.Left, Self.Symbols) { WrittenAt = _clock.GetUtcNow() };
+            await NoteAsync(id, notice, cancellationToken);
 
-        await RaiseAsync(left);
+            return (group, left);
+        }, cancellationToken);
+        if (before is null) return;
 
-        foreach (Address member in group.Others(Self))
+        foreach (Address member in before.Others(Self))
             await _correspondence.SendAsync(member, new GroupLeave { Group = id, WrittenAt = _clock.GetUtcNow() }, cancellationToken);
     }
 
