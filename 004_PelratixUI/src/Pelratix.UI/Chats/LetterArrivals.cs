@@ -126,14 +126,16 @@ public sealed class LetterArrivals : IDisposable
     {
         /* Only a fresh letter, while the app is in sight and no call is on. A
            letter that lands while the app is away also wakes it. */
-        if (!IsWritten(message) || !_session.IsInSight || IsInCall) return;
+        if (!IsWritten(message) || IsInCall) return;
 
         var now    = _clock.GetUtcNow();
         var notice = await NoticeOfAsync(message, now);
         if (notice is null) return;
 
-        Chime(now);
         if (_session.IsAway) _notices.Letter(_wording.WakeNotice);
+        if (!_session.IsInSight) return;
+
+        Chime(now);
 
         /* Nothing to point at on the screen that is being read anyway. */
         if (!_conversation.IsShowing(message)) Show(notice);
