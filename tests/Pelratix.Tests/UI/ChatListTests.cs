@@ -7,6 +7,7 @@ using Pelratix.Core.Identities;
 using Pelratix.Core.Messaging;
 using Pelratix.Tests.Client;
 using Pelratix.UI.Chats;
+using Pelratix.UI.Glass;
 
 namespace Pelratix.Tests.UI;
 
@@ -48,5 +49,17 @@ public class ChatListTests(RelayFixture relay) : IClassFixture<RelayFixture>
         {
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    [Fact]
+    public void A_search_typed_with_a_separate_accent_marks_the_accented_word_at_the_end_of_the_preview()
+    {
+        using var context = new BunitContext();
+        var row = context.Render<ChatRow>(parameters => parameters
+            .Add(p => p.Title, "Carol")
+            .Add(p => p.Preview, "see you at the café")
+            .Add(p => p.Sought, "cafe\u0301"));
+
+        Assert.Equal("café", row.Find("span[class='font-semibold text-label']").TextContent);
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using System.Globalization;
 
 namespace Pelratix.UI.Glass;
 
@@ -135,6 +136,12 @@ public class ChatRow : ComponentBase
         _ => "text-label-secondary"
     };
 
+    private static int Find(string preview, string sought, int from, out int length)
+    {
+        int at = CultureInfo.CurrentCulture.CompareInfo.IndexOf(preview.AsSpan(from), sought, CompareOptions.IgnoreCase, out length);
+        return at < 0 ? at : at + from;
+    }
+
     /// <summary>
     /// The preview cut into its own wording and the fragments matched by
     /// <see cref="Sought"/>, case-insensitively in order, each tagged by
@@ -150,12 +157,12 @@ public class ChatRow : ComponentBase
 
             while (sought.Length > 0)
             {
-                int at = preview.IndexOf(sought, i, StringComparison.CurrentCultureIgnoreCase);
-                if (at < 0) break;
+                int at = Find(preview, sought, i, out int length);
+                if (at < 0 || length == 0) break;
 
                 if (at > i) yield return (preview[i..at], false);
-                yield return (preview.Substring(at, sought.Length), true);
-                i = at + sought.Length;
+                yield return (preview.Substring(at, length), true);
+                i = at + length;
             }
 
             if (i < preview.Length) yield return (preview[i..], false);
