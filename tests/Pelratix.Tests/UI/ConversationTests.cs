@@ -11,6 +11,7 @@ using Pelratix.Tests.Client;
 using Pelratix.UI;
 using Pelratix.UI.Chat;
 using Pelratix.UI.Chats;
+using Pelratix.UI.Groups;
 
 namespace Pelratix.Tests.UI;
 
@@ -242,6 +243,28 @@ public sealed class ConversationTests(RelayFixture relay) : IClassFixture<RelayF
         await page.InvokeAsync(() => page.FindAll("button").Single(button => button.TextContent.Trim() == Messages.Report.Send).Click());
         page.WaitForAssertion(() => Assert.Contains(Messages.Report.Sent, page.Markup), Wait);
         await RelayFixture.UntilAsync(async () => await _me.Archive!.MessageAsync(rude.Id, None) is null, "the reported letter removed");
+    }
+
+    [Fact]
+    public async Task A_group_is_formed_on_its_page_from_members_who_stay_picked_while_the_page_is_drawn_again()
+    {
+        var (_, c) = await PeerAsync(isKnown: true);
+        var (_, b) = await PeerAsync(isKnown: true);
+        var page = _context.Render<NewGroupPage>();
+        IElement Row(Address member) => page.FindAll("[role=checkbox]").Single(row => row.TextContent.Contains(member.Short));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("[role=checkbox]").Count), Wait);
+
+        await page.InvokeAsync(() => Row(b).Click());
+        await page.InvokeAsync(() => Row(c).Click());
+        page.Render();
+        Assert.All([b, c], member => Assert.Equal("true", Row(member).GetAttribute("aria-checked")));
+
+        await page.InvokeAsync(() => page.FindAll("button").Single(button => button.TextContent.Trim() == Messages.Groups.Next).Click());
+        await page.InvokeAsync(() => page.Find("input").Input("Friends"));
+        await page.InvokeAsync(() => page.FindAll("button").Single(button => button.TextContent.Trim() == Messages.Groups.Create).Click());
+        page.WaitForAssertion(() => Assert.Contains("/group/", Navigation.Uri), Wait);
+        var group = await _me.Archive!.GroupAsync(Guid.Parse(Navigation.Uri.Split('/')[^1]), None);
+        Assert.Equal([Me, b, c], group!.Members);
     }
 
     /// <summary>Another person signed in to the relay; known to me and knowing me when <paramref name="isKnown"/>.</summary>

@@ -71,6 +71,7 @@ public partial class NewGroupPage : ComponentBase
             _name = string.Empty;
             _filter = string.Empty;
             _error = null;
+            _draft = null;
         }
 
         var group = GroupId is { } id
@@ -81,7 +82,7 @@ public partial class NewGroupPage : ComponentBase
             .OfType<Contact>()
             .Where(c => !c.BlockedAt.HasValue);
 
-        _draft = new GroupDraft(contacts, group);
+        _draft ??= new GroupDraft(contacts, group);
     }
 
     (bool IsSet, Guid? Id) _drafted;
