@@ -115,10 +115,12 @@ public sealed class Vault : IAsyncDisposable
             return key is not null && secret is not null && Forget(key, secret);
         }
 
-        var opening = await OpenAsync(path, passcode, device, cancellationToken);
-        if (opening.Vault is null) return false;
+        if (!Exists(path)) return false;
 
-        await opening.Vault.DisposeAsync();
+        var connection = await ConnectAsync(path, passcode, cancellationToken);
+        if (connection is null) return false;
+
+        await connection.DisposeAsync();
         return true;
     }
 
