@@ -347,6 +347,8 @@ public sealed partial class CallMedia : IAsyncDisposable
         // Only media opened here is closed: a page that has gone would hold every other page's call up.
         if (wasOpen)
             await _connection.CloseAsync(CancellationToken.None);
+
+        Changed?.Invoke();
     }
 
     private void Rebind()
