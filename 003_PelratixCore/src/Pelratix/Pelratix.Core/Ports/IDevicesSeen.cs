@@ -7,7 +7,7 @@ using Pelratix.Core.Identities;
 namespace Pelratix.Core.Ports;
 
 /// <summary>
-/// Which devices we've heard from (#50). They're quiet peers: last sight feeds a per-conversation
+/// Which devices we've heard from. They're quiet peers: last sight feeds a per-conversation
 /// "last seen" only while on the contact stack. Per device because the stack has a card per one —
 /// from any of which a sight lands in the open window (<c>Fan.SeenDevices</c>).
 /// </summary>

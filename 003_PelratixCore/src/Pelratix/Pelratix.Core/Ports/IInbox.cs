@@ -9,19 +9,19 @@ using Pelratix.Core.Ratchets;
 namespace Pelratix.Core.Ports;
 
 /// <summary>
-/// Everything an arriving envelope does to state, in one atomic write (#30): its receiving
+/// Everything an arriving envelope does to state, in one atomic write: its receiving
 /// session and skipped keyring — so nothing of a failed open lands — plus what the letter
 /// earns (a post, folded edits, an ack) and its outcome. Atomic, so a crash mid-receive
 /// loses the letter rather than half of it.
 /// </summary>
 public interface IInbox
 {
-    /// <summary>The sends this device opened but hasn't posted yet, oldest first (#44) — the outgoing queue.
+    /// <summary>The sends this device opened but hasn't posted yet, oldest first — the outgoing queue.
     /// A letter it got <em>for</em> whose chain it had to open: the port surfaces them so the runtime
     /// completes each through the shared queued helper (sent with our own dates, not the sender's).</summary>
     Task<IReadOnlyList<Received>> ReceivedAsync(CancellationToken cancellationToken);
 
-    /// <summary>Remove an opened send once it's been posted upstream (#44). Idempotent.</summary>
+    /// <summary>Remove an opened send once it's been posted upstream. Idempotent.</summary>
     Task ForgetReceivedAsync(Guid id, CancellationToken cancellationToken);
 
     /// <summary>

@@ -5,7 +5,7 @@ using Pelratix.Core.Identities;
 namespace Pelratix.Core.Ports;
 
 /// <summary>
-/// OS secure storage for the identity's secret (#30) — the one exception to a device's whole
+/// OS secure storage for the identity's secret — the one exception to a device's whole
 /// state living in its encrypted store. Where it would survive on that platform (a user keychain,
 /// surviving reinstalls), so <see cref="ReadAsync"/> can find it again where the state has
 /// vanished.

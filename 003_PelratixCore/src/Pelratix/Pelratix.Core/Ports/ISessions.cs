@@ -6,7 +6,7 @@ using Pelratix.Core.Ratchets;
 namespace Pelratix.Core.Ports;
 
 /// <summary>
-/// Sessions and the keyring (#30) — the seam the encrypted store implements now and a SQLite
+/// Sessions and the keyring — the seam the encrypted store implements now and a SQLite
 /// mirror implements later. Absent atoms are fresh: no session with a peer device, no keyring
 /// left.
 /// </summary>
@@ -20,6 +20,6 @@ public interface ISessions
 
     /// <summary>Our skipped media keys (secret), possibly empty.</summary>
     Task<Keyring> KeyringAsync(CancellationToken cancellationToken);
-    /// <summary>Overwrite the keyring — the post-sweep keyring above the sweep pointer, after sending (#37).</summary>
+    /// <summary>Overwrite the keyring — the post-sweep keyring above the sweep pointer, after sending.</summary>
     Task SaveKeyringAsync(Keyring keyring, CancellationToken cancellationToken);
 }

@@ -7,7 +7,7 @@ using Pelratix.Core.Conversations;
 namespace Pelratix.Core.Ports;
 
 /// <summary>
-/// Per-recipient delivery for multi-device messages (#17): a message sent to an identity with
+/// Per-recipient delivery for multi-device messages: a message sent to an identity with
 /// several devices is one transfer per device, each with its own <see cref="Delivery"/>. A
 /// message's delivery mark on the conversation is the merge across its transfers
 /// (<see cref="Delivery.Consummate"/>) — recomputed whenever a transfer changes, since the
@@ -24,7 +24,7 @@ public interface ITransfers
     Task<IReadOnlyList<Transfer>> TransfersAsync(Guid message, CancellationToken cancellationToken);
     /// <summary>Ratchet a transfer's delivery up, never down — and refresh the message's mark from its transfers.</summary>
     Task MarkTransferAsync(Guid id, Delivery delivery, CancellationToken cancellationToken);
-    /// <summary>Record how many recipients actually have the letter (#50) — an inspector detail; the message's mark is
+    /// <summary>Record how many recipients actually have the letter — an inspector detail; the message's mark is
     /// untouched (it was never a count, so a heartbeat can't ratchet it). Delivery adopts too: the probe can see the
     /// letter already arrived (vanished and swept by now) when no ack made it home.</summary>
     Task ReachAsync(Guid id, int reached, Delivery delivery, CancellationToken cancellationToken);

@@ -1,7 +1,7 @@
 namespace Pelratix.Core.Telephony;
 
 /// <summary>
-/// Where this device stands in a group's call (#64) — the card reads it, so <i>Join</i> means something
+/// Where this device stands in a group's call — the card reads it, so <i>Join</i> means something
 /// and a finished call stays the card it ended on rather than flashing a fresh one.
 /// </summary>
 public enum GroupCallState
