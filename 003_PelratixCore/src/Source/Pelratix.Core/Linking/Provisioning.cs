@@ -120,24 +120,24 @@ public sealed record Provisioning(
     public async Task<byte[]> SealAsync(LinkHandshake handshake)
     {
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(this, ProvisioningJson.Default.Provisioning);
-        var emphemeral = await KeyPair.CreateAsync();
+        var ephemeral = await KeyPair.CreateAsync();
         var point = handshake.Invitation.Keys.AgreementPoint();
 
-        var agreed = await emphemeral.AgreeWithAsync(point);
+        var agreed = await ephemeral.AgreeWithAsync(point);
 
         var key = KeyOf(agreed, handshake);
 
         try
         {
             var nonce = RandomNumberGenerator.GetBytes(NonceLength);
-            var body = await Crypto.Current.SealAsync(key, nonce, plaintext, emphemeral.Point);
+            var body = await Crypto.Current.SealAsync(key, nonce, plaintext, ephemeral.Point);
 
-            return emphemeral.Point.Concat(nonce).Concat(body).ToArray();
+            return ephemeral.Point.Concat(nonce).Concat(body).ToArray();
         }
         finally
         {
             CryptographicOperations.ZeroMemory(key);
-            CryptographicOperations.ZeroMemory(emphemeral.Private);
+            CryptographicOperations.ZeroMemory(ephemeral.Private);
         }
     }
 
