@@ -151,11 +151,11 @@ public sealed record DeviceList(
       var cursor = Domain.Length;
 
       if (!Address.TryParse(
-        Encoding.ASCII.GetString(bytes.Slice(cursor, 20)),
+        Encoding.ASCII.GetString(bytes.Slice(cursor, Address.Length)),
         out var owner
       )) return null;
 
-      cursor += 20;
+      cursor += Address.Length;
 
       var version = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(
         bytes.Slice(cursor)

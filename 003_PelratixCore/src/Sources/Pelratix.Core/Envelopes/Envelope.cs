@@ -51,7 +51,7 @@ public sealed partial record Envelope
     /// </summary>
     private const int PointLength = 65, NonceLength = 12, TagLength = 16, SignatureLength = KeyLength * 2, KeyLength = 32;
 
-    private const int RoutingLength = 2 + 1 + 2 * 20 + 2 * 4 + 8 + KeyLength, IntroductionLength = PointLength + 4, RatchetLength = 8 + 1 + PointLength + 2 * 4;
+    private const int RoutingLength = 2 + 1 + 2 * Address.Length + 2 * 4 + 8 + KeyLength, IntroductionLength = PointLength + 4, RatchetLength = 8 + 1 + PointLength + 2 * 4;
 
     /// <summary>The sealing identity's account-level address.</summary>
     public required Address Sender { get; init; }
@@ -154,11 +154,11 @@ public sealed partial record Envelope
             refusal = EnvelopeRefusal.UnsupportedVersion;
             return false;
         }
-        if (!Address.TryParse(Encoding.ASCII.GetString(bytes.Slice(3, 2 * 10)), out Address sender) ||
-            !Address.TryParse(Encoding.ASCII.GetString(bytes.Slice(23, 2 * 10)), out Address recipient))
+        if (!Address.TryParse(Encoding.ASCII.GetString(bytes.Slice(3, Address.Length)), out Address sender) ||
+            !Address.TryParse(Encoding.ASCII.GetString(bytes.Slice(23, Address.Length)), out Address recipient))
             return false;
 
-        int position = 3 + 2 * 20;
+        int position = 3 + 2 * Address.Length;
         DeviceId senderDevice = new(BinaryPrimitives.ReadUInt32BigEndian(bytes[position..]));
         DeviceId recipientDevice = new(BinaryPrimitives.ReadUInt32BigEndian(bytes[(position + 4)..]));
         position += 2 * 4;
@@ -257,7 +257,7 @@ public sealed partial record Envelope
         Encoding.ASCII.GetBytes(Sender.Symbols.AsSpan(), span[3..]);
         Encoding.ASCII.GetBytes(Recipient.Symbols.AsSpan(), span[23..]);
 
-        int position = 3 + 2 * 20;
+        int position = 3 + 2 * Address.Length;
         BinaryPrimitives.WriteUInt32BigEndian(span[position..], SenderDevice.Value);
         BinaryPrimitives.WriteUInt32BigEndian(span[(position + 4)..], RecipientDevice.Value);
         position += 2 * 4;
