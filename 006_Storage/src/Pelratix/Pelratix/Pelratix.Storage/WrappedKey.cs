@@ -137,8 +137,7 @@ internal sealed record WrappedKey(Stretching Cost, byte[] Salt, byte[] Nonce, by
     public byte[] Encode()
     {
         var header = Header(Cost, Salt);
-        byte[] encoded = [.. header, .. Nonce, .. Sealed];
-        return encoded;
+        return [.. header, .. Nonce, .. Sealed];
     }
 
     /// <summary>Parses a wrap file, or <see langword="null"/> when it is not one.</summary>
