@@ -161,10 +161,12 @@ public sealed class CallSounds : IDisposable
         var call = _session.Telephone?.Current;
         var meeting = _session.Conference?.Current;
         var isInFront = _session.IsInSight;
+        // What the calls call for, in sight or not: only the ringing needs the app in front.
+        var calledFor = RingOf(call, meeting, isInFront: true, _callMedia.IsAccepting || _groupMedia.IsAccepting);
 
-        Ring(RingOf(call, meeting, isInFront, _callMedia.IsAccepting || _groupMedia.IsAccepting));
+        Ring(isInFront ? calledFor : null);
 
-        Notice(_session.IsAway && RingOf(call, meeting, true, _callMedia.IsAccepting || _groupMedia.IsAccepting) == Sound.Ringtone);
+        Notice(_session.IsAway && calledFor == Sound.Ringtone);
 
         _call = Chime(_call, Heard.Of(call), isInFront);
         _meeting = Chime(_meeting, Heard.Of(meeting), isInFront);
