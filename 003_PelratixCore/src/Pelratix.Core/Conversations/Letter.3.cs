@@ -10,8 +10,11 @@ namespace Pelratix.Core.Conversations;
 /// Used as <c>app-facing data</c> for sending and receiving messages, sent and received
 /// by a package enclosed within a relay cryptodatagram.
 /// </remarks>
-[JsonDerivedType(typeof(Reached))]
-[JsonDerivedType(typeof(Reaction))]
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "letter")]
+[JsonDerivedType(typeof(Reached), "reached")]
+[JsonDerivedType(typeof(Reaction), "reaction")]
+[JsonDerivedType(typeof(GroupLeave), "group-leave")]
+[JsonDerivedType(typeof(GroupNotice), "group-notice")]
 public record Letter
 {
     /// <summary>Message identifier.</summary>
